@@ -1,0 +1,19 @@
+using System.Windows.Forms;
+
+using Galvira.SubFS;
+using Galvira.SubWallet.Model;
+using Galvira.Util;
+
+//=============================================================================
+//  local enums
+//=============================================================================
+
+public enum Result
+{
+	Ok = -1,
+	Canceled = 0,
+	FirstUser,
+	None,
+	Error,
+	Timeout,
+};

@@ -1,0 +1,7 @@
+namespace Galvira.Util {
+  public enum OAuthSignatureMethod {
+    PlainText,
+    HMacSha1,
+    RsaSha1,
+  }
+}

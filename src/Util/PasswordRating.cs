@@ -1,0 +1,9 @@
+namespace Galvira.Util {
+  public enum PasswordRating {
+    None,
+    Weak,
+    Medium,
+    Strong,
+    VeryStrong,
+  }
+}

@@ -1,0 +1,12 @@
+namespace Galvira.Util {
+  public enum TelekomCloudState {
+    Null,
+    Discovering,
+    Authorized,
+    Authorizing,
+    FindingAllFiles,
+    PushingFile,
+    PullingFile,
+    DeletingFile,
+  }
+}
