@@ -1,7 +1,4 @@
-using Galvira.SubIO;
-using Galvira.SubRemoting;
 using Galvira.SubWallet.Model;
-using Galvira.SubWallet.Util;
 using Galvira.Util;
 using System;
 using System.Runtime.InteropServices;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Galvira.AppBase;
-using Galvira.SubRemoting;
 using Galvira.Util;
 
 namespace Galvira

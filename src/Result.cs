@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 
-using Galvira.SubFS;
 using Galvira.SubWallet.Model;
 using Galvira.Util;
 

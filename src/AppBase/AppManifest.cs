@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 
 using Galvira.Util;
-using Galvira.SubFS;
 
 namespace Galvira.AppBase
 {

@@ -14,7 +14,6 @@ namespace Galvira.Util
 
     using Quatetec.Helper;
 
-    using SubFS;
     using Galvira.Crypto;
     using Galvira.AppBase;
     using Timer = System.Timers.Timer;

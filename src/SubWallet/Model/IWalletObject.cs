@@ -1,6 +1,5 @@
 using System.IO;
 
-using Galvira.SubFS;
 using Galvira.Util;
 
 namespace Galvira.SubWallet.Model
