@@ -319,7 +319,6 @@ namespace Galvira.Util {
 
     protected override void OnCancelledComplete (AsyncCompletedEventArgs aAsyncArgs) {
       CloudState oCancelledServiceState = State;
-      State = GetAuthState();
       EventArgs oArgs = null;
 
       // Handle a cancelation.
@@ -336,6 +335,7 @@ namespace Galvira.Util {
       }
 
       if (oArgs != null) {
+        State = GetAuthState();
         switch (oCancelledServiceState) {
           case CloudState.FindingAllFiles:
             OnFindAllFilesCompleted(oArgs as CloudFindAllFilesAsyncCompletedEventArgs);

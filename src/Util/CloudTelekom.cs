@@ -233,7 +233,7 @@ namespace Galvira.Util
                     m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
                 }
                 string tempExpiresIn = responseDict["expires_in"].ValueAsString;
-                long expiresIn = responseDict["expires_in"].ValueAsNumber;
+                long expiresIn = (long)responseDict["expires_in"].ValueAsNumber;
 
                 // expires
                 int expires = Convert.ToInt32(tempExpiresIn);
@@ -334,7 +334,7 @@ namespace Galvira.Util
             OnAuthorized(e);
 
             
-            this.OnOAuthResultEvent(new Util.OAuthResultEventArgs(bSuccess ? Result.Success : Result.Failure));
+            this.OnOAuthResultEvent(new OAuthResultEventArgs(bSuccess ? Result.Ok : Result.Error));
         }
 
         void _StoreTokens()
@@ -792,7 +792,7 @@ namespace Galvira.Util
                             m_sAccessToken = responseDict["access_token"].ValueAsString;
                             m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
                             string tempExpiresIn = responseDict["expires_in"].ValueAsString;
-                            long expiresIn = responseDict["expires_in"].ValueAsNumber;
+                            long expiresIn = (long)responseDict["expires_in"].ValueAsNumber;
 
                             // expires
                             int expires = Convert.ToInt32(tempExpiresIn);

@@ -162,7 +162,10 @@ namespace Galvira.Util
         public abstract void FindAllFiles();
         public abstract void PushFile(string sLocalFilePath);
         public abstract void PullFile(string sLocalFilePath);
-        public abstract void DeleteFile(string sLocalFilePath);
+        public virtual void DeleteFile(string sLocalFilePath)
+        {
+            throw new NotSupportedException();
+        }
 
         #endregion Abstract methods
 
@@ -467,7 +470,7 @@ namespace Galvira.Util
                 this.State = CloudState.Null;
             }
             this.OnAuthorized(e);
-            this.OnOAuthResultEvent(new OAuthResultEventArgs(bSuccess ? Result.SuccessCompleted : Result.ParameterError));
+            this.OnOAuthResultEvent(new OAuthResultEventArgs(bSuccess ? Result.Ok : Result.Error));
         }
 
         protected virtual void _StoreTokens() {

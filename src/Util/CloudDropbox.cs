@@ -26,15 +26,19 @@ namespace Galvira.Util {
   /// <summary>
   /// Defines an interface to the Dropbox API service: https://www.dropbox.com/developers/core/conduct
   /// </summary>
-  public class Dropbox {
+  public class CloudDropbox : ICloudService {
+    public const string SERVICENAME = "Dropbox";
+    public const string SERVICEDISPLAYNAME = "Dropbox";
 
-    public event EventHandler<DropboxFindAllFilesCompletedEventArgs> FindAllFilesCompleted;
-    public event EventHandler<AsyncCompletedEventArgs> PullFileCompleted;
-    public event EventHandler<DropboxPushFileCompletedEventArgs> PushFileCompleted;
+    public event EventHandler<CloudFindAllFilesAsyncCompletedEventArgs> FindAllFilesCompleted;
+    public event AsyncCompletedEventHandler PullFileCompleted;
+    public event EventHandler<CloudPushFileAsyncCompletedEventArgs> PushFileCompleted;
+    public event AsyncCompletedEventHandler DeleteFileCompleted;
     public event EventHandler StateChanged;
 
     private DropboxOAuth m_aOAuth;
-    private DropboxState m_nState;
+    private WebClient m_aWebClient;
+    private CloudState m_nState;
     private CrySimpleCrypt m_aCrypt;
     private AppSettings m_aSettings;
     private string m_sSettingName;
@@ -46,8 +50,10 @@ namespace Galvira.Util {
     /// <summary>
     /// Constructs the object that defines the Dropbox interface.
     /// </summary>
-    public Dropbox(string sClientIdentifier, string sClientSecret) {
+    public CloudDropbox(string sClientIdentifier, string sClientSecret) {
       m_aOAuth = new DropboxOAuth(sClientIdentifier, sClientSecret);
+      m_aWebClient = new WebClient();
+      m_aWebClient.Encoding = Encoding.UTF8;
       //
       m_aCrypt = new CrySimpleCrypt();
       m_aCrypt.SetPassword(sClientSecret);
@@ -63,16 +69,34 @@ namespace Galvira.Util {
       }
       //
       m_aOAuth.StateChanged += OAuth_StateChanged;
-      m_aOAuth.DownloadStringCompleted += OAuth_DownloadStringCompleted;
-      m_aOAuth.UploadFileCompleted += OAuth_UploadFileCompleted;
-      m_aOAuth.DownloadFileCompleted += OAuth_DownloadFileCompleted;
+      m_aWebClient.DownloadStringCompleted += WebClient_DownloadStringCompleted;
+      m_aWebClient.UploadFileCompleted += WebClient_UploadFileCompleted;
+      m_aWebClient.DownloadFileCompleted += WebClient_DownloadFileCompleted;
       m_nState = _StateFromOAuthState(m_aOAuth.State);
     }
 
     /// <summary>
     /// Returns the current operational state of the object.
     /// </summary>
-    public DropboxState State {
+    public string Name {
+      get {
+        return SERVICENAME;
+      }
+    }
+
+    public string DisplayName {
+      get {
+        return SERVICEDISPLAYNAME;
+      }
+    }
+
+    public bool SupportsDeleteFile {
+      get {
+        return false;
+      }
+    }
+
+    public CloudState State {
       get {
         return m_nState;
       }
@@ -97,14 +121,30 @@ namespace Galvira.Util {
     /// Stops any pending Dropbox operation.
     /// </summary>
     public void Cancel() {
-      m_aOAuth.CancelAsync();
+      m_aWebClient.CancelAsync();
       _UpdateStateFromOAuthState();
+    }
+
+    /// <summary>
+    /// Drops the stored token secret, so that the next use must authorize again.
+    /// </summary>
+    public void DeleteCredentials() {
+      m_aOAuth.DeleteTokenSecret();
+      _UpdateStateFromOAuthState();
+    }
+
+    public void Dispose() {
+      if (m_nState != CloudState.Disposed) {
+        m_aWebClient.Dispose();
+        m_aOAuth.Dispose();
+        State = CloudState.Disposed;
+      }
     }
 
     #region Public Methods
 
     internal void NotifyOpenAuthorizationUI() {
-      State = DropboxState.Authorizing;
+      State = CloudState.Authorizing;
     }
 
     internal void NotifyCloseAuthorizationUI() {
@@ -122,8 +162,8 @@ namespace Galvira.Util {
       UriBuilder aBuilder = new UriBuilder(sUrl);
       aBuilder.Query = vParams.ToString();
       //
-      State = DropboxState.FindingAllFiles;
-      m_aOAuth.DownloadStringAsync(aBuilder.Uri);
+      State = CloudState.FindingAllFiles;
+      m_aWebClient.DownloadStringAsync(aBuilder.Uri);
     }
 
     /// <summary>
@@ -139,8 +179,8 @@ namespace Galvira.Util {
       UriBuilder aBuilder = new UriBuilder(sUrl);
       aBuilder.Query = vParams.ToString();
       //
-      State = DropboxState.PushingFile;
-      m_aOAuth.UploadFileAsync(aBuilder.Uri, "PUT", sLocalFilePath);
+      State = CloudState.PushingFile;
+      m_aWebClient.UploadFileAsync(aBuilder.Uri, "PUT", sLocalFilePath);
     }
 
     /// <summary>
@@ -156,8 +196,15 @@ namespace Galvira.Util {
       UriBuilder aBuilder = new UriBuilder(sUrl);
       aBuilder.Query = vParams.ToString();
       //
-      State = DropboxState.PullingFile;
-      m_aOAuth.DownloadFileAsync(aBuilder.Uri, sLocalFilePath);
+      State = CloudState.PullingFile;
+      m_aWebClient.DownloadFileAsync(aBuilder.Uri, sLocalFilePath);
+    }
+
+    /// <summary>
+    /// Not supported by this service (see <see cref="SupportsDeleteFile"/>).
+    /// </summary>
+    public void DeleteFile(string sLocalFilePath) {
+      throw new NotSupportedException();
     }
 
     #endregion
@@ -180,11 +227,11 @@ namespace Galvira.Util {
       _UpdateStateFromOAuthState();
     }
 
-    private void OAuth_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e) {
-      if (m_nState != DropboxState.FindingAllFiles)
+    private void WebClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e) {
+      if (m_nState != CloudState.FindingAllFiles)
         return;
-      DropboxFindAllFilesCompletedEventArgs aCompletedArgs = null;
-      List<DropboxFile> vFiles = new List<DropboxFile>();
+      CloudFindAllFilesAsyncCompletedEventArgs aCompletedArgs = null;
+      List<CloudFile> vFiles = new List<CloudFile>();
       try {
         m_aOAuth.CheckUnauthorizedError(e);
         if (!e.Cancelled && e.Error == null && e.Result != null) {
@@ -197,27 +244,27 @@ namespace Galvira.Util {
                 JsonValue aFileObject = vFileObjects[i];
                 bool bIsDirectory = aFileObject["is_dir"].ValueAsBoolean;
                 if (!bIsDirectory) {
-                  DropboxFile aFile = _GetFileInfo(aFileObject);
+                  CloudFile aFile = _GetFileInfo(aFileObject);
                   vFiles.Add(aFile);
                 }
               }
             }
           }
         }
-        aCompletedArgs = new DropboxFindAllFilesCompletedEventArgs(vFiles.ToArray(), e);
+        aCompletedArgs = new CloudFindAllFilesAsyncCompletedEventArgs(vFiles.ToArray(), e);
       } catch (Exception e1) {
         AsyncCompletedEventArgs aArgs = new AsyncCompletedEventArgs(e1, false, e.UserState);
-        aCompletedArgs = new DropboxFindAllFilesCompletedEventArgs(null, aArgs);
+        aCompletedArgs = new CloudFindAllFilesAsyncCompletedEventArgs(null, aArgs);
       }
       _UpdateStateFromOAuthState();
       OnFindAllFilesCompleted(aCompletedArgs);
     }
 
-    private void OAuth_UploadFileCompleted(object sender, UploadFileCompletedEventArgs e) {
-      if (m_nState != DropboxState.PushingFile)
+    private void WebClient_UploadFileCompleted(object sender, UploadFileCompletedEventArgs e) {
+      if (m_nState != CloudState.PushingFile)
         return;
-      DropboxPushFileCompletedEventArgs aCompletedArgs = null;
-      DropboxFile aDropboxFile = null;
+      CloudPushFileAsyncCompletedEventArgs aCompletedArgs = null;
+      CloudFile aDropboxFile = null;
       try {
         m_aOAuth.CheckUnauthorizedError(e);
         if (!e.Cancelled && e.Error == null && e.Result != null) {
@@ -225,17 +272,17 @@ namespace Galvira.Util {
           JsonValue aFileObject = JsonValue.Parse(sResponse);
           aDropboxFile = _GetFileInfo(aFileObject);
         }
-        aCompletedArgs = new DropboxPushFileCompletedEventArgs(aDropboxFile, e);
+        aCompletedArgs = new CloudPushFileAsyncCompletedEventArgs(aDropboxFile, e);
       } catch (Exception e1) {
         AsyncCompletedEventArgs aArgs = new AsyncCompletedEventArgs(e1, false, e.UserState);
-        aCompletedArgs = new DropboxPushFileCompletedEventArgs(null, aArgs);
+        aCompletedArgs = new CloudPushFileAsyncCompletedEventArgs(null, aArgs);
       }
       _UpdateStateFromOAuthState();
       OnPushFileCompleted(aCompletedArgs);
     }
 
-    private void OAuth_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) {
-      if (m_nState != DropboxState.PullingFile)
+    private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) {
+      if (m_nState != CloudState.PullingFile)
         return;
       m_aOAuth.CheckUnauthorizedError(e);
       _UpdateStateFromOAuthState();
@@ -249,7 +296,7 @@ namespace Galvira.Util {
         StateChanged(this, e);
     }
 
-    protected virtual void OnFindAllFilesCompleted(DropboxFindAllFilesCompletedEventArgs e) {
+    protected virtual void OnFindAllFilesCompleted(CloudFindAllFilesAsyncCompletedEventArgs e) {
       if (FindAllFilesCompleted != null)
         FindAllFilesCompleted(this, e);
     }
@@ -259,7 +306,7 @@ namespace Galvira.Util {
         PullFileCompleted(this, e);
     }
 
-    protected virtual void OnPushFileCompleted(DropboxPushFileCompletedEventArgs e) {
+    protected virtual void OnPushFileCompleted(CloudPushFileAsyncCompletedEventArgs e) {
       if (PushFileCompleted != null)
         PushFileCompleted(this, e);
     }
@@ -268,25 +315,25 @@ namespace Galvira.Util {
       State = _StateFromOAuthState(m_aOAuth.State);
     }
 
-    private static DropboxState _StateFromOAuthState(OAuthState nOAuthState) {
+    private static CloudState _StateFromOAuthState(OAuthState nOAuthState) {
       switch (nOAuthState) {
         case OAuthState.Null:
-          return DropboxState.Null;
+          return CloudState.Null;
         case OAuthState.RequestingTemporaryCredentials:
         case OAuthState.TemporaryCredentials:
         case OAuthState.RequestingToken:
-          return DropboxState.Authorizing;
+          return CloudState.Authorizing;
         case OAuthState.Authorized:
-          return DropboxState.Authorized;
+          return CloudState.Authorized;
         default:
-          return DropboxState.Null;
+          return CloudState.Null;
       }
     }
 
     #region JSON Helpers
 
-    private static DropboxFile _GetFileInfo(JsonValue aFileObject) {
-      DropboxFile aFile = new DropboxFile();
+    private static CloudFile _GetFileInfo(JsonValue aFileObject) {
+      CloudFile aFile = new CloudFile();
       string sPath = aFileObject["path"].ValueAsString;
       int nSep = sPath.LastIndexOf('/') + 1;
       string sFileName = sPath.Substring(nSep);
