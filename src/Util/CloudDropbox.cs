@@ -75,9 +75,6 @@ namespace Galvira.Util {
       m_nState = _StateFromOAuthState(m_aOAuth.State);
     }
 
-    /// <summary>
-    /// Returns the current operational state of the object.
-    /// </summary>
     public string Name {
       get {
         return SERVICENAME;
@@ -96,6 +93,9 @@ namespace Galvira.Util {
       }
     }
 
+    /// <summary>
+    /// Returns the current operational state of the object.
+    /// </summary>
     public CloudState State {
       get {
         return m_nState;

@@ -320,6 +320,7 @@ namespace Galvira.Util
 			if (sId == "")
 			{
                 var err = new Exception("File not found");
+                State = GetAuthState();
                 OnPullFileCompleted(new AsyncCompletedEventArgs(err, false, "FILE_NOT_FOUND"));
 				return;
 			}
@@ -500,7 +501,6 @@ namespace Galvira.Util
             // The failing operation's state is saved before State is reset, because the dispatch
             // below depends on it.
             CloudState state = State;
-            State = GetAuthState();
 
             EventArgs args = null;
             switch (state)
@@ -523,6 +523,7 @@ namespace Galvira.Util
 
             if (args != null)
             {
+                State = GetAuthState();
                 switch (state)
                 {
                     case CloudState.FindingAllFiles:

@@ -414,6 +414,12 @@ def form_of(body):
 class Handler(BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
+    def handle(self):
+        try:
+            super().handle()
+        except ConnectionError:
+            pass
+
     def do_GET(self):
         self.serve('GET')
 
