@@ -4,9 +4,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Text.RegularExpressions;
-using System.Threading;
 using Galvira;
 using Galvira.AppBase;
 using Galvira.Util;
@@ -93,7 +90,7 @@ namespace SPMExporter.Tests
 		[InlineData("Microsoft", "Microsoft_TokenSecret")]
 		public void Login_StoresTheTokensEncrypted_AndTheCloudIsAuthorized(string sService, string sSetting)
 		{
-			LogIn(sService);
+			SignIn.LogIn(sService);
 
 			string sStored = Settings.GetValue(sSetting);
 			Assert.False(string.IsNullOrEmpty(sStored));
@@ -166,7 +163,7 @@ namespace SPMExporter.Tests
 		[InlineData("Microsoft")]
 		public void FindAllFiles_WithAnExpiredAccessToken_RefreshesItFirst(string sService)
 		{
-			LogIn(sService);
+			SignIn.LogIn(sService);
 			string sSetting = sService + "_TokenSecret";
 			string sTokens = Settings.GetValue(sSetting);
 			Settings.SetDateTimeValue(sSetting + "_AccessTokenExpires", DateTime.Now.AddMinutes(-1));
@@ -177,71 +174,12 @@ namespace SPMExporter.Tests
 			Assert.True(Settings.GetDateTimeValue(sSetting + "_AccessTokenExpires") > DateTime.Now);
 		}
 
-		/// <summary>
-		/// The login of a service as far as it runs here: up to the step that opens the browser at
-		/// the sign-in page (Process.Start, which Mono can't do), then the visit of that page, which
-		/// the stand-in takes as the user's approval, then the token request that follows it.
-		/// </summary>
-		static void LogIn(string sService)
-		{
-			ICloudService aCloud = CloudFactory.Create(sService);
-			if (aCloud is CloudDropbox aDropbox) {
-				OAuth aOAuth = aDropbox.OAuth;
-				aOAuth.RequestTemporaryCredentials(null);
-				Wait(() => aOAuth.State == OAuthState.TemporaryCredentials);
-				// Before the approval the token request fails, and the login keeps waiting.
-				aOAuth.RequestToken(null);
-				Wait(() => aOAuth.State == OAuthState.TemporaryCredentials);
-				Visit(aOAuth.BuildAuthorizationUrl());
-				aOAuth.RequestToken(null);
-				Wait(() => aDropbox.State == CloudState.Authorized);
-			}
-			else if (aCloud is CloudTelekom aTelekom) {
-				aTelekom.DoAuth();
-				Wait(() => aTelekom.OAuthState == OAuthState.TemporaryCredentials);
-				aTelekom.RequestToken(CodeOf(Visit(aTelekom.BuildAuthorizationUrl())));
-				Wait(() => aTelekom.State == CloudState.Authorized);
-			}
-			else {
-				OAuth2CloudService aOAuth2 = (OAuth2CloudService)aCloud;
-				aOAuth2.DoAuth();
-				Wait(() => aOAuth2.OAuthState == OAuthState.TemporaryCredentials);
-				aOAuth2.RequestToken(CodeOf(Visit(aOAuth2.BuildAuthorizationUrl())));
-				Wait(() => aOAuth2.OAuthState == OAuthState.Authorized);
-			}
-		}
-
 		/// <summary>Logs in and connects a new instance, which reads the stored tokens.</summary>
 		static void Connect(string sService)
 		{
-			LogIn(sService);
+			SignIn.LogIn(sService);
 			WalletManager.Singleton.ConnectCloud(CloudFactory.Create(sService));
 			Assert.True(WalletManager.Singleton.CloudAuthorized);
-		}
-
-		/// <summary>
-		/// Visits a sign-in page as the browser would and returns the address it sends the browser
-		/// on to (for OAuth 2 the relay page, with the code).
-		/// </summary>
-		static string Visit(string sUrl)
-		{
-			HttpWebRequest aRequest = (HttpWebRequest)WebRequest.Create(sUrl);
-			aRequest.AllowAutoRedirect = false;
-			using (HttpWebResponse aResponse = (HttpWebResponse)aRequest.GetResponse())
-				return aResponse.Headers["Location"];
-		}
-
-		static string CodeOf(string sUrl)
-		{
-			return Regex.Match(sUrl, "[?&]code=([^&]+)").Groups[1].Value;
-		}
-
-		/// <summary>Waits up to 10 s for the condition.</summary>
-		static void Wait(Func<bool> fCondition)
-		{
-			for (int i = 0; i < 200 && !fCondition(); i++)
-				Thread.Sleep(50);
-			Assert.True(fCondition());
 		}
 	}
 }
