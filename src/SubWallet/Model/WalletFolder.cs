@@ -61,11 +61,6 @@ namespace Galvira.SubWallet.Model
 			m_nObjectType = (WalletObjectType) Txt.TryParseInt32(aFolderRecord[4], 0);
 			m_sSchemaGUID = aFolderRecord[5];
 			m_sTableGUID = (aFolderRecord[6] != "") ? aFolderRecord[6] : null;
-
-			if (m_nObjectType == (WalletObjectType)1)
-			{
-				m_nObjectType = WalletObjectType.Folder;
-			}
 		}
 
 		public Wallet Wallet
@@ -290,11 +285,6 @@ namespace Galvira.SubWallet.Model
 		public virtual WalletPreviewItem[] GetPreviewItems()
 		{
 			return null;
-		}
-
-		public override string ToString()
-		{
-			return m_sName;
 		}
 
 		internal void SetTableGUID(string sTableGUID)

@@ -194,10 +194,5 @@ namespace Galvira.SubWallet.Model
 		{
 			return false;
 		}
-
-		public override string ToString()
-		{
-			return Name;
-		}
 	}
 }
