@@ -265,6 +265,12 @@ private int _ReadRecordAsv(CsvRecord aRecord)
 				else
 					vsValues[nNumParsed] = new string(m_vchReadBuffer, nBeginOffset, m_nReadOffset - nBeginOffset - 1);
 			}
+			else
+			{
+				// A value beyond the record: drop what a buffer refill kept of it
+				m_aStringBuilder.Length = 0;
+				fHadPartial = false;
+			}
 			nNumParsed++;
 
 			if (nRead == 30)
@@ -284,7 +290,8 @@ private int _ReadRecordAsv(CsvRecord aRecord)
 			if (_FillReadBuffer() == false)
 			{
 				// Ran out, so finish up
-				vsValues[nNumParsed] = m_aStringBuilder.ToString();
+				if (nNumParsed < nNumValues)
+					vsValues[nNumParsed] = m_aStringBuilder.ToString();
 				nNumParsed++;
 				m_aStringBuilder.Length = 0;
 				fHadPartial = false;
