@@ -154,7 +154,7 @@ private void _WriteRecordAsv(CsvRecord aRecord)
 
 	while (true)
 	{
-		string sValue = vsValues [nIndex];
+		string sValue = nIndex < nNumValues ? vsValues [nIndex] : null;
 		if (sValue != null)
 		{
 			int nLen = sValue.Length;
@@ -169,7 +169,7 @@ private void _WriteRecordAsv(CsvRecord aRecord)
 			}
 		}
 		++nIndex;
-		if (nIndex == nNumValues)
+		if (nIndex >= nNumValues)
 		{
 			m_vchWriteBuffer [m_nWriteOffset++] = (char) 30;
 			if (m_nWriteOffset == CSVWRITER_BUFSIZE)

@@ -29,5 +29,16 @@ namespace SPMExporter.Tests
 			Assert.Equal(new[] { "a" }, ReadAsv("a" + US + "b"));
 			Assert.Equal(new[] { "a", "b" }, ReadAsv("a" + US + new string('x', 20000) + RS + "b"));
 		}
+
+		[Fact]
+		public void WriteRecord_Asv_WritesRecordWithoutValuesAsEmptyRecord()
+		{
+			StringWriter aText = new StringWriter();
+			CsvWriter aWriter = new CsvWriter(new CsvFile() { Asv = true }, aText);
+			aWriter.WriteRecord(new CsvRecord(new CsvTable()));
+			aWriter.Flush();
+
+			Assert.Equal(RS, aText.ToString());
+		}
 	}
 }
