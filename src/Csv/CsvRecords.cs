@@ -111,7 +111,7 @@ public int IndexOf(CsvRecord aRecord)
 		throw new ArgumentNullException();
 
 	if (!m_vaRecords.Contains(aRecord))
-		throw new InvalidOperationException();
+		return -1;
 
 	return m_vaRecords.IndexOf(aRecord);
 }

@@ -40,5 +40,17 @@ namespace SPMExporter.Tests
 
 			Assert.Equal(RS, aText.ToString());
 		}
+
+		[Fact]
+		public void IndexOf_RecordNotInTable_IsMinusOne()
+		{
+			CsvTable aTable = new CsvTable();
+			aTable.AddColumn("Name");
+			CsvRecords vRecords = aTable.ReadTable(new CsvReader(new CsvFile() { Asv = true }, new StringReader("a" + RS + "b" + RS)));
+
+			Assert.Equal(1, vRecords.IndexOf(vRecords[1]));
+			Assert.Equal(-1, vRecords.IndexOf(new CsvRecord(1)));
+			Assert.Equal(-1, ((IList)vRecords).IndexOf(new CsvRecord(1)));
+		}
 	}
 }
