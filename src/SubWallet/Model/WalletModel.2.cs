@@ -1134,12 +1134,16 @@ namespace Galvira.SubWallet.Model
             if (m_nType == WalletFieldType.Choice)
             {
                 m_vsChoices = new ArrayList();
+                bool fNoChoices = aXmlReader.IsStartElement("Choices") && aXmlReader.IsEmptyElement;
                 aXmlReader.ReadStartElement("Choices");
                 while (aXmlReader.IsStartElement("Choice"))
                 {
                     m_vsChoices.Add(aXmlReader.ReadElementString());
                 }
-                aXmlReader.ReadEndElement();
+                if (!fNoChoices)
+                {
+                    aXmlReader.ReadEndElement();
+                }
             }
 
             aXmlReader.ReadEndElement();
@@ -1163,7 +1167,12 @@ namespace Galvira.SubWallet.Model
             if ((m_nType == WalletFieldType.Text) ||
                 (m_nType == WalletFieldType.Password) ||
                 (m_nType == WalletFieldType.Number) ||
-                (m_nType == WalletFieldType.Decimal))
+                (m_nType == WalletFieldType.Decimal) ||
+                (m_nType == WalletFieldType.Token) ||
+                (m_nType == WalletFieldType.Multiline) ||
+                (m_nType == WalletFieldType.URL) ||
+                (m_nType == WalletFieldType.EMail) ||
+                (m_nType == WalletFieldType.Phone))
             {
                 if (m_nMinLength != 0)
                 {
@@ -1206,7 +1215,7 @@ namespace Galvira.SubWallet.Model
             if (m_nType == WalletFieldType.Choice)
             {
                 aXmlWriter.WriteStartElement("Choices");
-                foreach (string sChoice in m_vsChoices)
+                foreach (string sChoice in Choices)
                 {
                     aXmlWriter.WriteElementString("Choice", sChoice);
                 }
