@@ -251,5 +251,20 @@ namespace SPMExporter.Tests
 
 			Close();
 		}
+
+		[Fact]
+		public void SelectObject_WithoutHistoryFolderPath_SelectsRecord()
+		{
+			OpenNew("Select");
+			x.CreateFolder(0, U("Web"));
+			x.AddRecord(0, "r", new[] { "UserID" }, new[] { "u" });
+			WalletObject aRecord = Record(Top("Web"), "r");
+
+			Main.MainState.SelectObject(aRecord);
+
+			Assert.Same(aRecord, Main.MainState.CurrentObject);
+			Close();
+		}
+
 	}
 }

@@ -225,10 +225,11 @@ namespace Galvira.SubWallet.Model
 
         public void Visit(WalletObject aObject)
         {
-            // Procure the history folder on first use.
+            // Procure the history folder on first use; without a history folder path
+            // the model keeps no history.
 
-            if (m_aHistoryFolder == null)
-                _ProcureHistoryFolder();
+            if (m_aHistoryFolder == null && _ProcureHistoryFolder() == null)
+                return;
 
 
             // Determine target OID of aObject.
