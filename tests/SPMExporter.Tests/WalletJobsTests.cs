@@ -266,5 +266,19 @@ namespace SPMExporter.Tests
 			Close();
 		}
 
+		[Fact]
+		public void ExportHTML_EncodesRecordValues()
+		{
+			OpenNew("Html");
+			x.CreateFolder(0, U("Web"));
+			x.AddPasswordRecord(U("Mail"), U("<b>joe</b>"), U("a&b"), U(""), U(""), U(""), U(""), 0, 0, U(""), U(""));
+			StringWriter aHtml = new StringWriter();
+
+			Record(Top("Web"), "Mail").ExportHTML(aHtml);
+
+			Assert.Contains("<td>&lt;b&gt;joe&lt;/b&gt;</td>", aHtml.ToString());
+			Assert.Contains("<td class=\"password\">a&amp;b</td>", aHtml.ToString());
+			Close();
+		}
 	}
 }

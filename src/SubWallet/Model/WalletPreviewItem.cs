@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 
 namespace Galvira.SubWallet.Model
@@ -82,7 +83,7 @@ namespace Galvira.SubWallet.Model
         {
             StringBuilder sbRow = new StringBuilder();
             sbRow.Append("<tr><th>");
-            sbRow.Append(Label);
+            sbRow.Append(WebUtility.HtmlEncode(Label));
             sbRow.Append("</th>");
             if (g_nType == WalletFieldType.Password)
             {
@@ -92,7 +93,7 @@ namespace Galvira.SubWallet.Model
             {
                 sbRow.Append("<td>");
             }
-            sbRow.Append(Value);
+            sbRow.Append(WebUtility.HtmlEncode(Value));
             sbRow.Append("</td></tr>");
             return sbRow.ToString();
         }
