@@ -225,7 +225,7 @@ namespace Galvira.BotWallet
 
             int i = Array.IndexOf(m_vCurrentObjectSiblings, m_aCurrentObject) + 1;
 
-            if (i < m_vCurrentObjectSiblings.Length)
+            if (i > 0 && i < m_vCurrentObjectSiblings.Length)
             {
                 m_aCurrentObject = m_vCurrentObjectSiblings[i];
                 m_aCurrentWallet.Visit(m_aCurrentObject);
