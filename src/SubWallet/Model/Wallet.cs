@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Xml;
 
@@ -408,6 +409,8 @@ namespace Galvira.SubWallet.Model
             }
             catch
             {
+                aInput.Close();
+                throw;
             }
 
             aInput.Close();
@@ -649,7 +652,7 @@ namespace Galvira.SubWallet.Model
                     "\"http://www.w3.org/TR/html4/loose.dtd\">");
             aWriter.Write("<html><head>");
             aWriter.Write("<title>");
-            aWriter.Write(m_aRootFolder.Name);
+            aWriter.Write(WebUtility.HtmlEncode(m_aRootFolder.Name));
             aWriter.Write("</title>");
             aWriter.Write("<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">");
             aWriter.Write("<style type=\"text/css\">");
@@ -764,7 +767,7 @@ namespace Galvira.SubWallet.Model
             aWriter.Write(".parent");
             aWriter.Write("{");
             aWriter.Write("font-size: x-small;");
-            aWriter.Write("font-weigth: normal;");
+            aWriter.Write("font-weight: normal;");
             aWriter.Write("margin-top: 0pt;");
             aWriter.Write("margin-bottom: 0pt;");
             aWriter.Write("}");
@@ -782,7 +785,7 @@ namespace Galvira.SubWallet.Model
             aWriter.Write(".sub");
             aWriter.Write("{");
             aWriter.Write("font-size: x-small;");
-            aWriter.Write("font-weigth: normal;");
+            aWriter.Write("font-weight: normal;");
             aWriter.Write("margin-top: 0pt;");
             aWriter.Write("margin-bottom: 0pt;");
             aWriter.Write("}");
@@ -790,7 +793,7 @@ namespace Galvira.SubWallet.Model
             aWriter.Write(".notes");
             aWriter.Write("{");
             aWriter.Write("background: #FDFFE1;");
-            aWriter.Write("font-weigth: normal;");
+            aWriter.Write("font-weight: normal;");
             aWriter.Write("margin-top: 6pt;");
             aWriter.Write("margin-bottom: 0pt;");
             aWriter.Write("margin-left: 12pt;");
@@ -806,12 +809,12 @@ namespace Galvira.SubWallet.Model
 
 
             aWriter.Write("<H1>");
-            aWriter.Write(m_aRootFolder.Name);
+            aWriter.Write(WebUtility.HtmlEncode(m_aRootFolder.Name));
             aWriter.Write("</H1>");
 
 
             aWriter.Write("<div class=\"sub\">");
-            aWriter.Write("Wallet: " + m_aSubFile.Filename);
+            aWriter.Write("Wallet: " + WebUtility.HtmlEncode(m_aSubFile.Filename));
             aWriter.Write("</div>");
 
 
