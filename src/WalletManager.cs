@@ -121,7 +121,14 @@ namespace Galvira
 					File.Delete(sWalletPath);
 
 				if (fDeleteAlsoFromCloud && CanDeleteWalletFromCloud(aWalletInfo))
+				{
 					m_aCloud.DeleteFile(sWalletPath);
+
+					// Drop the file from the cached list of remote files too.
+					CloudFile aCloudFile = _FindCloudFile(aWalletInfo);
+					if (aCloudFile != null)
+						m_vCloudFiles = Array.FindAll(m_vCloudFiles, aFile => aFile != aCloudFile);
+				}
 
 				m_vWalletList.Remove(aWalletInfo);
 				_SaveModifiedTimes();
