@@ -1145,6 +1145,9 @@ namespace Galvira.Util
                         }
                         // do nothing
                     }                
+                    catch (Exception)
+                    {
+                    }
                 }
                 else
                 {
