@@ -224,6 +224,7 @@ namespace Galvira.Util
             {
                 string error = responseDict["error"].ValueAsString;
                 // error
+                throw new Exception("Error refreshing token: " + error);
             }
             else
             {
