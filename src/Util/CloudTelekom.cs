@@ -1004,6 +1004,7 @@ namespace Galvira.Util
                         Dictionary<string, JsonValue> values = jsonValue.Value as Dictionary<string, JsonValue>;
                         if (values["status"].ValueAsString == "fail")
                         {
+                            this._Auth_Finish(e, false);
                             return;
                         }
 
@@ -1023,6 +1024,7 @@ namespace Galvira.Util
                             else
                             {
                                 this._Auth_Finish(e, false);
+                                return;
                             }
                         }
 
