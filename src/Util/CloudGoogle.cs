@@ -268,7 +268,7 @@ namespace Galvira.Util
 			}
 			catch (Exception ex)
 			{
-                if ((ex as WebException).Response != null)
+                if (ex is WebException && (ex as WebException).Response != null)
 				{
                     Stream responseStream = (ex as WebException).Response.GetResponseStream();
                     if (responseStream != null)
@@ -279,6 +279,7 @@ namespace Galvira.Util
                         }
                     }
                 }
+                OnCancelledComplete(new AsyncCompletedEventArgs(ex, false, "UPLOAD_FILE"));
 			}
 	    }
 

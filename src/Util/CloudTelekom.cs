@@ -649,7 +649,7 @@ namespace Galvira.Util
                         }
                     }
                 }
-                // do nothing
+                OnCancelledComplete(new AsyncCompletedEventArgs(wex, false, "UPLOAD_FILE"));
             }
         }
 
