@@ -407,6 +407,7 @@ namespace Galvira.Util
 				// Read file modified date from response headers, if present
 				DateTime aModified;
 				DateTime.TryParse(aHttpResp.Headers["Date"], out aModified);
+				aHttpResp.Close();
 
 				// The ICloudService interface specifies that pushed files must have the file name and modified data set.
 				// Although WebDAV does not supply these two items in the response, we use it to communicate these values.
