@@ -291,7 +291,7 @@ namespace Galvira.Util
         protected override string FormatDateTime(DateTime date)
         {
 			//Google prefers this date format: "2012-12-22T16:36:07.745Z"
-			string dateFormat = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff") + "Z"; 
+			string dateFormat = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "Z"; 
 		
 			return dateFormat;
         }

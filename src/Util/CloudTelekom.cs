@@ -562,7 +562,7 @@ namespace Galvira.Util
         {
             TimeSpan zone = TimeZone.CurrentTimeZone.GetUtcOffset(date);
 
-            return date.ToString("yyyy-MM-ddTHH:mm:ss") + ((zone != TimeSpan.Zero) ? string.Format("{0}{1:00}{2:00}", zone > TimeSpan.Zero ? "+" : "-",
+            return date.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + ((zone != TimeSpan.Zero) ? string.Format("{0}{1:00}{2:00}", zone > TimeSpan.Zero ? "+" : "-",
                 Math.Abs(zone.Hours), Math.Abs(zone.Minutes)) : "Z");
         }
 
