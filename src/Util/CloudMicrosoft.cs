@@ -186,7 +186,7 @@ namespace Galvira.Util {
       m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/octet-stream";
 
       // PUT https://api.onedrive.com/v1.0/drive/items/{parent-item-id}:/{filename}:/content
-      string sUrl = m_sRootUrl + "/drive/special/approot:/" + sFilename + ":/content";
+      string sUrl = m_sRootUrl + "/drive/special/approot:/" + Uri.EscapeDataString(sFilename) + ":/content";
       sUrl += "?@name.conflictBehavior=replace";
 
       // https://dev.onedrive.com/README.htm#how_to_create_a_file_at_a_specific_path_from_a_web_application
@@ -244,7 +244,7 @@ namespace Galvira.Util {
 
       m_sFilenameToFind = sFilename;
 
-      var sUrl = m_sRootUrl + "/drive/special/approot:/" + m_sFilenameToFind;
+      var sUrl = m_sRootUrl + "/drive/special/approot:/" + Uri.EscapeDataString(m_sFilenameToFind);
 
       m_sCurrentAction = "FIND_FILE";
       _DownloadString(new Uri(sUrl), "FIND_FILE");
