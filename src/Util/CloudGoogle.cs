@@ -515,6 +515,9 @@ namespace Galvira.Util
 
                 case CloudState.PullingFile:
                     args = aAsyncArgs;
+                    // Drops the temp file of a failed or cancelled download.
+                    if (aAsyncArgs.UserState is string[])
+                        File.Delete(((string[])aAsyncArgs.UserState)[0]);
                     break;
 
                 case CloudState.PushingFile:

@@ -328,6 +328,9 @@ namespace Galvira.Util {
           break;
         case CloudState.PullingFile:
           oArgs = aAsyncArgs;
+          // Drops the temp file of a failed or cancelled download.
+          if (aAsyncArgs.UserState is string[])
+            File.Delete(((string[])aAsyncArgs.UserState)[0]);
           break;
         case CloudState.PushingFile:
           oArgs = new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs);
