@@ -401,6 +401,9 @@ namespace Galvira.Util
         {
             if (this.State != CloudState.Disposed)
             {
+                m_aAuthTimer.Stop();
+                m_aAuthTimer.Dispose();
+
                 m_aWebClient.DownloadStringCompleted -= new DownloadStringCompletedEventHandler(WebClient_DownloadStringCompleted);
                 m_aWebClient.UploadDataCompleted -= new UploadDataCompletedEventHandler(WebClient_UploadDataCompleted);
                 m_aWebClient.DownloadFileCompleted -= new AsyncCompletedEventHandler(WebClient_DownloadFileCompleted);
