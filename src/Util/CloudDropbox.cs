@@ -197,7 +197,9 @@ namespace Galvira.Util {
       aBuilder.Query = vParams.ToString();
       //
       State = CloudState.PullingFile;
-      m_aWebClient.DownloadFileAsync(aBuilder.Uri, sLocalFilePath);
+      // Pulls into a temp file, which replaces the local file only when the download succeeded.
+      string sTempFile = Path.GetTempFileName();
+      m_aWebClient.DownloadFileAsync(aBuilder.Uri, sTempFile, new string[] { sTempFile, sLocalFilePath });
     }
 
     /// <summary>
@@ -285,6 +287,17 @@ namespace Galvira.Util {
       if (m_nState != CloudState.PullingFile)
         return;
       m_aOAuth.CheckUnauthorizedError(e);
+      string[] vsFiles = (string[]) e.UserState;
+      try {
+        if (!e.Cancelled && e.Error == null) {
+          File.Delete(vsFiles[1]);
+          File.Move(vsFiles[0], vsFiles[1]);
+        } else {
+          File.Delete(vsFiles[0]);
+        }
+      } catch (Exception e1) {
+        e = new AsyncCompletedEventArgs(e1, false, e.UserState);
+      }
       _UpdateStateFromOAuthState();
       OnPullFileCompleted(e);
     }

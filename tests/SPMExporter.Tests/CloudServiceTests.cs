@@ -1,5 +1,5 @@
-// Job 15 (UploadWallet) when the cloud service fails a request, against the stand-in of the cloud
-// services (stubs/CloudServer).
+// Jobs 15 (UploadWallet) and 16 (DownloadWallet) when the cloud service fails a request, against
+// the stand-in of the cloud services (stubs/CloudServer).
 using System;
 using System.IO;
 using System.Threading;
@@ -38,8 +38,7 @@ namespace SPMExporter.Tests
 		[Fact]
 		public void UploadWallet_ThatTheServerFails_ReturnsError()
 		{
-			SignIn.LogIn("Telekom");
-			WalletManager.Singleton.ConnectCloud(CloudFactory.Create("Telekom"));
+			Connect("Telekom");
 			string sPath = m_aFixture.PathOf("failed-upload.wlt");
 			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
 			Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "spmexporter-tests", "cloud", "telekom", "Quatetec", "failed-upload.wlt"));
@@ -51,6 +50,24 @@ namespace SPMExporter.Tests
 			Assert.True(aThread.Join(30000), "UploadWallet did not return");
 			Assert.Equal((int)Result.Error, nResult);
 			Assert.Equal("Telekom", B(Exporter.GetServicename()));
+		}
+
+		[Fact]
+		public void DownloadWallet_OfAFileTheCloudDoesNotHave_KeepsTheLocalWallet()
+		{
+			Connect("Dropbox");
+			string sPath = m_aFixture.PathOf("kept-local.wlt");
+			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
+			byte[] vWallet = File.ReadAllBytes(sPath);
+
+			Assert.Equal((int)Result.Error, Exporter.DownloadWallet(U(sPath)));
+			Assert.Equal(vWallet, File.ReadAllBytes(sPath));
+		}
+
+		static void Connect(string sService)
+		{
+			SignIn.LogIn(sService);
+			WalletManager.Singleton.ConnectCloud(CloudFactory.Create(sService));
 		}
 	}
 }
