@@ -1212,6 +1212,9 @@ namespace Galvira.Util
                 {
                     Console.WriteLine("UploadFile cancelled");
                 }
+
+                // drop the temp file
+                File.Delete((e.UserState as string[])[0]);
             }
             else
             {
