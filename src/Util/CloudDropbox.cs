@@ -174,7 +174,7 @@ namespace Galvira.Util {
     public void PushFile(string sLocalFilePath) {
       string sFileName = Path.GetFileName(sLocalFilePath);
       UrlQueryParams vParams = new UrlQueryParams();
-      string sUrl = "https://api-content.dropbox.com/1/files_put/sandbox/" + sFileName;
+      string sUrl = "https://api-content.dropbox.com/1/files_put/sandbox/" + Uri.EscapeDataString(sFileName);
       m_aOAuth.Authenticate("PUT", sUrl, vParams);
       UriBuilder aBuilder = new UriBuilder(sUrl);
       aBuilder.Query = vParams.ToString();
@@ -191,7 +191,7 @@ namespace Galvira.Util {
     public void PullFile(string sLocalFilePath) {
       string sFileName = Path.GetFileName(sLocalFilePath);
       UrlQueryParams vParams = new UrlQueryParams();
-      string sUrl = "https://api-content.dropbox.com/1/files/sandbox/" + sFileName;
+      string sUrl = "https://api-content.dropbox.com/1/files/sandbox/" + Uri.EscapeDataString(sFileName);
       m_aOAuth.Authenticate("GET", sUrl, vParams);
       UriBuilder aBuilder = new UriBuilder(sUrl);
       aBuilder.Query = vParams.ToString();
