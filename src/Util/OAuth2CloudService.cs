@@ -862,6 +862,7 @@ namespace Galvira.Util
                         JsonParser p = new JsonParser(e.Result);
                         Dictionary<string, JsonValue> dValues = p.Parse().Value as Dictionary<string, JsonValue>;
                         if (dValues["status"].ValueAsString == "fail") {
+                            this._Auth_Finish(e, false);
                             return;
                         }
                         Dictionary<string, JsonValue> result = dValues["result"].Value as Dictionary<string, JsonValue>;
@@ -878,6 +879,7 @@ namespace Galvira.Util
                             else
                             {
                                 this._Auth_Finish(e, false);
+                                return;
                             }
                         }
                         if (Environment.TickCount - this.m_nCheckStart < 120000) { // wait 120s (do nothing else) then kill checking for code
