@@ -636,10 +636,10 @@ namespace Galvira.Util
             TimeSpan localTimeZoneOffset = TimeZone.CurrentTimeZone.GetUtcOffset(date);
             return date.ToString("yyyy-MM-ddTHH:mm:ss") +
                     (localTimeZoneOffset == TimeSpan.Zero ? "Z" :
-                     string.Format("{0}{1:00}{2:00}",
+                     string.Format("{0}{1:00}:{2:00}",
                                     (localTimeZoneOffset > TimeSpan.Zero ? "+" : "-"),
-                                    localTimeZoneOffset.Hours,
-                                    localTimeZoneOffset.Minutes));
+                                    Math.Abs(localTimeZoneOffset.Hours),
+                                    Math.Abs(localTimeZoneOffset.Minutes)));
         }
 
         protected HttpStatusCode GetContentFromErrorException(ref string sContent, Exception ex) {
