@@ -653,6 +653,7 @@ namespace Galvira.Util
                     Stream responseStream = httpResponse.GetResponseStream();
                     StreamReader readStream = new StreamReader(responseStream, Encoding.Default);
                     sContent = readStream.ReadToEnd();
+                    HttpStatusCode nStatusCode = httpResponse.StatusCode;
 
                     // Close used Stream
                     readStream.Close();
@@ -660,7 +661,7 @@ namespace Galvira.Util
                     httpResponse.Close();
 
                     // Return result
-                    return httpResponse.StatusCode;
+                    return nStatusCode;
                 }
             }
 
