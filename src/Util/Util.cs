@@ -970,7 +970,7 @@ public class JsonValue
 	// </summary>
 	public string ValueAsString
 	{
-		get { return m_aValue.ToString(); }
+		get { return m_aValue != null ? m_aValue.ToString() : string.Empty; }
 	}
 
 	// <summary>
