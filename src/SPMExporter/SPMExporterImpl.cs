@@ -127,6 +127,12 @@ namespace SPMExporter
         private void OAuthActivity_OAuthResultEvent(object sender, OAuthResultEventArgs e)
         {
             OAuthActivity.OAuthResultEvent -= new EventHandler<OAuthResultEventArgs>(OAuthActivity_OAuthResultEvent);
+            // A service that reports its own result is left as well, so that a later login on the
+            // same service finds no handler of this one.
+            if (sender is CloudTelekom)
+                ((CloudTelekom)sender).OAuthResultEvent -= new EventHandler<OAuthResultEventArgs>(OAuthActivity_OAuthResultEvent);
+            else if (sender is OAuth2CloudService)
+                ((OAuth2CloudService)sender).OAuthResultEvent -= new EventHandler<OAuthResultEventArgs>(OAuthActivity_OAuthResultEvent);
             // Ok connects the service under login and FirstUser disconnects any cloud; any other
             // result leaves the current connection as it was.
             switch (e.OAuthResult)
@@ -448,8 +454,10 @@ namespace SPMExporter
             {
                 Thread.Sleep(100);
             }
-            // Removes the worker's handlers from the cloud so they do not pile up across calls.
+            // Removes the worker's handlers from the cloud, and this call's handler from the
+            // WalletManager, so they do not pile up across calls.
             aWorker.UnregisterCompleteCallbacks();
+            aWalletManager.AsyncCompleted -= new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(WalletManager_AsyncCompleted);
 
             return (int)WalletManagerResult;
         }
@@ -479,6 +487,7 @@ namespace SPMExporter
                 Thread.Sleep(100);
             }
             aWorker.UnregisterCompleteCallbacks();
+            aWalletManager.AsyncCompleted -= new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(WalletManager_AsyncCompleted);
 
             return (int)WalletManagerResult;
         }
@@ -506,6 +515,7 @@ namespace SPMExporter
                 Thread.Sleep(100);
             }
             aWorker.UnregisterCompleteCallbacks();
+            aWalletManager.AsyncCompleted -= new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(WalletManager_AsyncCompleted);
 
             return (int)WalletManagerResult;
         }
