@@ -411,6 +411,7 @@ namespace SPMExporter
 			catch (Exception exception)
 			{
 				Console.WriteLine("Manifest Exception {0}", exception.Message);
+				return;
 			}
 
 			if (args.Length>0)
