@@ -551,8 +551,8 @@ namespace SPMExporter
 			workerThread.Start();
 			Console.WriteLine("main thread: Starting worker thread...");
 
-			// Loop until worker thread is activated.
-			while (!workerThread.IsAlive) ;
+			// Wait until the worker thread has started the push.
+			workerThread.Join();
 			Console.Write("Waiting for PushFile to complete...");
 			while (walletmgr.Cloud.State == Galvira.Util.CloudState.PushingFile)
 			{
