@@ -560,6 +560,7 @@ namespace SPMExporter
 				Thread.Sleep(1000);
 			}
 			Thread.Sleep(5000);
+			walletmgr.AsyncCompleted -= WalletManager_AsyncCompleted;
 			Console.Write(" Done.\n");
 		}
 
