@@ -1027,7 +1027,7 @@ public class JsonValue
 						stbValue.Append( ", " );
 
 					stbValue.Append( "\"" );
-					stbValue.Append( oMember.Key );
+					stbValue.Append( _Escape( oMember.Key ) );
 					stbValue.Append( "\": " );
 					stbValue.Append( oMember.Value.ToString() );
 
@@ -1052,11 +1052,11 @@ public class JsonValue
 				break;
 
 			case JsonType.String:
-				sValue = "\"" + ValueAsString + "\"";
+				sValue = "\"" + _Escape( ValueAsString ) + "\"";
 				break;
 
 			case JsonType.Number:
-				sValue = ValueAsNumber.ToString();
+				sValue = ValueAsNumber.ToString( System.Globalization.CultureInfo.InvariantCulture );
 				break;
 
 			case JsonType.Boolean:
@@ -1065,6 +1065,14 @@ public class JsonValue
 		}
 
 		return sValue;
+	}
+
+	// <summary>
+	// Escape the characters of a JSON string that the parser reads back from escape sequences.
+	// </summary>
+	private static string _Escape( string sValue )
+	{
+		return sValue.Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" ).Replace( "\n", "\\n" ).Replace( "\r", "\\r" ).Replace( "\t", "\\t" );
 	}
 
 	private JsonType m_nType;
