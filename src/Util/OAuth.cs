@@ -241,7 +241,7 @@ namespace Galvira.Util
 						OnAuthorization(e);
 						break;
 					case OAuthState.RequestingToken:
-						m_nState = OAuthState.TemporaryCredentials;
+						_SetState(OAuthState.TemporaryCredentials);
 						OnAuthorization(e);
 						break;
 				}
