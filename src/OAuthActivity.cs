@@ -156,6 +156,8 @@ namespace Galvira
 
 		protected override void OnClosed(EventArgs e)
 		{
+			m_aAuthTimer.Stop();
+			m_aAuthTimer.Dispose();
 			m_aOAuth.Cancel();
 			m_aOAuth.Authorization -= new AsyncCompletedEventHandler(this.OAuth_Authorization);
 			m_aOAuth.Authorized -= new AsyncCompletedEventHandler(this.OAuth_Authorized);
