@@ -462,7 +462,7 @@ namespace Galvira.Util
         protected void _Auth_Finish(AsyncCompletedEventArgs e, bool bSuccess) {
             if (bSuccess)
             {
-                m_nState = CloudState.Authorized;
+                this.State = CloudState.Authorized;
             }
             else
             {
