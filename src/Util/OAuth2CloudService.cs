@@ -549,6 +549,7 @@ namespace Galvira.Util
                 m_aWebClient.UploadStringCompleted -= this.WebClient_UploadStringCompleted;
 
                 // Dispose of member variables
+                m_aAuthTimer.Dispose();
                 m_aWebClient.Dispose();
                 m_aWebClient = null;
                 m_aCrypt = null;
