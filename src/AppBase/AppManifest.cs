@@ -132,6 +132,7 @@ namespace Galvira.AppBase
 				if (theKey != null)
 				{
 					string sProgramLanguageId = (string)theKey.GetValue("Language");
+					theKey.Close();
 					if (sProgramLanguageId != null && sProgramLanguageId != "")
 					{
 						sLanguageId = sProgramLanguageId;
@@ -246,7 +247,7 @@ namespace Galvira.AppBase
 				theKey = Registry.CurrentUser.OpenSubKey(sKey, bWriteable);
 				if (theKey == null)
 				{
-					Registry.CurrentUser.CreateSubKey(sKey);
+					Registry.CurrentUser.CreateSubKey(sKey).Close();
 					theKey = Registry.CurrentUser.OpenSubKey(sKey, bWriteable);
 				}
 			}
@@ -286,6 +287,7 @@ namespace Galvira.AppBase
 					sGUID = Guid.NewGuid().ToString();
 					theKey.SetValue("GUID", sGUID);
 				}
+				theKey.Close();
 				return sGUID;
 			}
 		}
