@@ -551,7 +551,7 @@ namespace SPMExporter
 			workerThread.Start();
 			Console.WriteLine("main thread: Starting worker thread...");
 
-			// Wait until the worker thread has started the push.
+			// Wait for the worker thread, which starts the push, to end.
 			workerThread.Join();
 			Console.Write("Waiting for PushFile to complete...");
 			while (walletmgr.Cloud.State == Galvira.Util.CloudState.PushingFile)

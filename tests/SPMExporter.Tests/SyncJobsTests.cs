@@ -4,6 +4,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Galvira;
 using Galvira.AppBase;
 using Galvira.Util;
@@ -130,12 +132,16 @@ namespace SPMExporter.Tests
 		[InlineData("Telekom")]
 		[InlineData("Microsoft")]
 		[InlineData("Google")]
-		public void DownloadWallet_OfAFileTheCloudDoesNotHave_ReturnsError(string sService)
+		public void DownloadWallet_OfAFileTheCloudDoesNotHave_ReturnsError_AndKeepsTheLocalWallet(string sService)
 		{
 			Connect(sService);
+			string sPath = m_aFixture.PathOf("not-in-the-cloud-" + sService + ".wlt");
+			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
+			byte[] vWallet = File.ReadAllBytes(sPath);
 
-			Assert.Equal((int)Result.Error, Exporter.DownloadWallet(U(m_aFixture.PathOf("not-in-the-cloud.wlt"))));
+			Assert.Equal((int)Result.Error, Exporter.DownloadWallet(U(sPath)));
 			Assert.Equal(sService, B(Exporter.GetServicename()));	// still connected and ready
+			Assert.Equal(vWallet, File.ReadAllBytes(sPath));
 		}
 
 		/// <summary>
@@ -172,6 +178,72 @@ namespace SPMExporter.Tests
 			Assert.Equal((int)Result.Ok, Exporter.FindAllFiles());
 			Assert.NotEqual(sTokens, Settings.GetValue(sSetting));
 			Assert.True(Settings.GetDateTimeValue(sSetting + "_AccessTokenExpires") > DateTime.Now);
+		}
+
+		/// <summary>
+		/// The stand-in can't store the upload where a folder of the file's name is in its way, so
+		/// it drops the connection without an answer. UploadWallet waits for the cloud's answer, so
+		/// it runs on a thread of its own, and the test fails when it has not returned in time.
+		/// </summary>
+		[Fact]
+		public void UploadWallet_ThatTheServerFails_ReturnsError()
+		{
+			Connect("Telekom");
+			string sPath = m_aFixture.PathOf("failed-upload.wlt");
+			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
+			Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "spmexporter-tests", "cloud", "telekom", "Quatetec", "failed-upload.wlt"));
+
+			int nResult = -100;
+			Thread aThread = new Thread(() => nResult = Exporter.UploadWallet(U(sPath)));
+			aThread.IsBackground = true;
+			aThread.Start();
+			Assert.True(aThread.Join(30000), "UploadWallet did not return");
+			Assert.Equal((int)Result.Error, nResult);
+			Assert.Equal("Telekom", B(Exporter.GetServicename()));
+		}
+
+		[Fact]
+		public void UploadWallet_Twice_RunsItsCompletionHandlerOncePerCall()
+		{
+			Connect("Google");
+			string sPath = m_aFixture.PathOf("twice.wlt");
+			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
+
+			TextWriter aOut = Console.Out;
+			StringWriter aCapture = new StringWriter();
+			Console.SetOut(aCapture);
+			try
+			{
+				Assert.Equal((int)Result.Ok, Exporter.UploadWallet(U(sPath)));
+				Assert.Equal((int)Result.Ok, Exporter.UploadWallet(U(sPath)));
+			}
+			finally
+			{
+				Console.SetOut(aOut);
+			}
+			Assert.Equal(2, Regex.Matches(aCapture.ToString(), "WalletManager_AsyncCompleted").Count);
+		}
+
+		[Fact]
+		public void LoginOnTheConnectedTelekom_LeavesNoHandlerForALaterResult()
+		{
+			Connect("Telekom");
+			CloudTelekom aTelekom = (CloudTelekom)WalletManager.Singleton.Cloud;
+			// The login ends at the step that opens the browser; the cloud stays connected.
+			Assert.Equal((int)Result.Error, Exporter.SetService(ServiceId.Telekom));
+
+			// The Ok that a later login of the service reports must not reach this login's handler.
+			aTelekom.OnOAuthResultEvent(new OAuthResultEventArgs(Result.Ok));
+			Assert.Equal("Telekom", B(Exporter.GetServicename()));
+		}
+
+		[Fact]
+		public void JsonNullMember_ReadsAsAnEmptyString()
+		{
+			JsonValue aAnswer = JsonValue.Parse("{ \"access_token\": \"a1\", \"refresh_token\": null }");
+
+			Assert.Equal("a1", aAnswer["access_token"].ValueAsString);
+			Assert.Equal("", aAnswer["refresh_token"].ValueAsString);
 		}
 
 		/// <summary>Logs in and connects a new instance, which reads the stored tokens.</summary>
