@@ -681,12 +681,14 @@ namespace Galvira.Util
             // we use a temporary file we store the download into			
             SetupWebClientAuthHeaders();
 
+            // a file that was not found has no download uri: fail before the temp file is made
+            Uri aUri = new Uri(sUri);
             string sTempFile = Path.GetTempFileName();
 
             // download the file
             m_sCurrentAction = "DOWNLOAD_FILE";
 
-            _DownloadFile(new Uri(sUri), sTempFile, new string[] { sTempFile, m_sFileToPull });
+            _DownloadFile(aUri, sTempFile, new string[] { sTempFile, m_sFileToPull });
         }
 
         void _FindFileByName(string sFilename)
