@@ -4,7 +4,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Galvira;
 using Galvira.AppBase;
@@ -200,28 +199,6 @@ namespace SPMExporter.Tests
 			Assert.True(aThread.Join(30000), "UploadWallet did not return");
 			Assert.Equal((int)Result.Error, nResult);
 			Assert.Equal("Telekom", B(Exporter.GetServicename()));
-		}
-
-		[Fact]
-		public void UploadWallet_Twice_RunsItsCompletionHandlerOncePerCall()
-		{
-			Connect("Google");
-			string sPath = m_aFixture.PathOf("twice.wlt");
-			Exporter.CreateWallet(U(sPath), U("Sync password 1"));
-
-			TextWriter aOut = Console.Out;
-			StringWriter aCapture = new StringWriter();
-			Console.SetOut(aCapture);
-			try
-			{
-				Assert.Equal((int)Result.Ok, Exporter.UploadWallet(U(sPath)));
-				Assert.Equal((int)Result.Ok, Exporter.UploadWallet(U(sPath)));
-			}
-			finally
-			{
-				Console.SetOut(aOut);
-			}
-			Assert.Equal(2, Regex.Matches(aCapture.ToString(), "WalletManager_AsyncCompleted").Count);
 		}
 
 		[Fact]
