@@ -1080,15 +1080,7 @@ namespace Galvira.SubWallet.Model
                 m_fMandatory = XmlConvert.ToBoolean(aXmlReader.ReadElementString());
             }
 
-            if ((m_nType == WalletFieldType.Text) ||
-                (m_nType == WalletFieldType.Password) ||
-                (m_nType == WalletFieldType.Number) ||
-                (m_nType == WalletFieldType.Decimal) ||
-                (m_nType == WalletFieldType.Token) ||
-                (m_nType == WalletFieldType.Multiline) ||
-                (m_nType == WalletFieldType.URL) ||
-                (m_nType == WalletFieldType.EMail) ||
-                (m_nType == WalletFieldType.Phone))
+            if (_HasLength(m_nType))
             {
                 m_nMinLength = 0;
                 m_nMaxLength = DEFAULTMAXLENGTH;
@@ -1164,15 +1156,7 @@ namespace Galvira.SubWallet.Model
             }
             aXmlWriter.WriteElementString("Mandatory", XmlConvert.ToString(m_fMandatory));
 
-            if ((m_nType == WalletFieldType.Text) ||
-                (m_nType == WalletFieldType.Password) ||
-                (m_nType == WalletFieldType.Number) ||
-                (m_nType == WalletFieldType.Decimal) ||
-                (m_nType == WalletFieldType.Token) ||
-                (m_nType == WalletFieldType.Multiline) ||
-                (m_nType == WalletFieldType.URL) ||
-                (m_nType == WalletFieldType.EMail) ||
-                (m_nType == WalletFieldType.Phone))
+            if (_HasLength(m_nType))
             {
                 if (m_nMinLength != 0)
                 {
@@ -1272,6 +1256,20 @@ namespace Galvira.SubWallet.Model
                 default:                          sType = "Text";           break;
             }
             return (sType);
+        }
+
+        // The types whose fields have a min and max length, which Load reads and Save writes.
+        private static bool _HasLength(WalletFieldType nType)
+        {
+            return ((nType == WalletFieldType.Text) ||
+                    (nType == WalletFieldType.Password) ||
+                    (nType == WalletFieldType.Number) ||
+                    (nType == WalletFieldType.Decimal) ||
+                    (nType == WalletFieldType.Token) ||
+                    (nType == WalletFieldType.Multiline) ||
+                    (nType == WalletFieldType.URL) ||
+                    (nType == WalletFieldType.EMail) ||
+                    (nType == WalletFieldType.Phone));
         }
 
         private static WalletFieldCase _ParseCase(string sCase)
