@@ -250,7 +250,7 @@ private int _ReadRecordAsv(CsvRecord aRecord)
 		int nRead = m_vchReadBuffer[m_nReadOffset++];
 
 		// Check for ASV value terminators...
-		if (nRead == 31 || nRead == 30)
+		if (nRead == CsvFile.CSV_ASCIIUNITSEPARATOR || nRead == CsvFile.CSV_ASCIIRECORDSEPARATOR)
 		{
 			if (nNumParsed < nNumValues)
 			{
@@ -273,7 +273,7 @@ private int _ReadRecordAsv(CsvRecord aRecord)
 			}
 			nNumParsed++;
 
-			if (nRead == 30)
+			if (nRead == CsvFile.CSV_ASCIIRECORDSEPARATOR)
 				break;
 
 			nBeginOffset = m_nReadOffset;

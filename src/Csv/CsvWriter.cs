@@ -171,7 +171,7 @@ private void _WriteRecordAsv(CsvRecord aRecord)
 		++nIndex;
 		if (nIndex >= nNumValues)
 		{
-			m_vchWriteBuffer [m_nWriteOffset++] = (char) 30;
+			m_vchWriteBuffer [m_nWriteOffset++] = CsvFile.CSV_ASCIIRECORDSEPARATOR;
 			if (m_nWriteOffset == CSVWRITER_BUFSIZE)
 			{
 				m_aTextWriter.Write (m_vchWriteBuffer);
@@ -179,7 +179,7 @@ private void _WriteRecordAsv(CsvRecord aRecord)
 			}
 			break;
 		}
-		m_vchWriteBuffer [m_nWriteOffset++] = (char) 31;
+		m_vchWriteBuffer [m_nWriteOffset++] = CsvFile.CSV_ASCIIUNITSEPARATOR;
 		if (m_nWriteOffset == CSVWRITER_BUFSIZE)
 		{
 			m_aTextWriter.Write (m_vchWriteBuffer);
