@@ -216,15 +216,15 @@ private int _ReadRecordCsv(CsvRecord aCsvRecord)
 					throw new FormatException();
 
 				break;
-			}
 		}
+	}
 
-		// Fill in blanks for missing columns
-		int nParsed = nNumParsed;
-		while (nNumParsed < nNumValues)
-			vsValues[nNumParsed++] = string.Empty;
-			
-		return nParsed;
+	// Fill in blanks for missing columns
+	int nParsed = nNumParsed;
+	while (nNumParsed < nNumValues)
+		vsValues[nNumParsed++] = string.Empty;
+
+	return nParsed;
 }
 //------------------------------------------------------------------------------
 
