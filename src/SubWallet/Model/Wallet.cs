@@ -213,7 +213,7 @@ namespace Galvira.SubWallet.Model
 
                 foreach (WalletObject aObject in aResults)
                 {
-                    aLink = (WalletLinkObject)(IWalletObject)m_aSearchFolder.CreateObject();
+                    aLink = (WalletLinkObject)m_aSearchFolder.CreateObject();
                     aLink.TargetOID = aObject.OID;
 
                     m_aSearchFolder.Objects.InsertObject(aLink);
@@ -238,7 +238,7 @@ namespace Galvira.SubWallet.Model
             int nTargetOID = aObject.OID;
 
             if (aObject.ObjectType == WalletObjectType.Link)
-                nTargetOID = ((WalletLinkObject)(IWalletObject)aObject).TargetOID;
+                nTargetOID = ((WalletLinkObject)aObject).TargetOID;
 
 
             // Find history folder entry for target OID.
@@ -261,7 +261,7 @@ namespace Galvira.SubWallet.Model
 
             if (aLink == null)
             {
-                aLink = (WalletLinkObject)(IWalletObject)m_aHistoryFolder.CreateObject();
+                aLink = (WalletLinkObject)m_aHistoryFolder.CreateObject();
                 aLink.TargetOID = nTargetOID;
                 m_aHistoryFolder.Objects.InternalInsertObject(aLink);
             }

@@ -119,7 +119,7 @@ namespace Galvira.SubWallet.Model
 		internal static int GenerateOID()
 		{
 			// get time stamp
-			int nOID = (int) SubUtil.GetTimeStamp();
+			int nOID = SubUtil.GetTimeStamp();
 
 			if (nOID <= g_nLastOID)
 			{
