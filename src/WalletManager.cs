@@ -4,6 +4,7 @@ using System.IO;
 using System.ComponentModel;
 using System.Globalization;
 using Galvira.AppBase;
+using Galvira.SubFileSystem;
 using Galvira.Util;
 
 namespace Galvira
@@ -142,7 +143,7 @@ namespace Galvira
 		{
 			string sWalletPath = Path.Combine(App.Singleton.MyDocumentsPath, sFileName);
 			WalletInfo aWallet = new WalletInfo(sWalletPath, DateTime.UtcNow);
-			if (aWallet.Create(sPassword) == 0)
+			if (aWallet.Create(sPassword) == SubFileResult.None)
 			{
 				m_vWalletList.Add(aWallet);
 				// Save the modified time here, because it was not available as

@@ -110,7 +110,7 @@ namespace Galvira.SubWallet.Model
                     aFolderInfo = aSchema.GetFolderInfo();
 
                     aFolderInfo.Name = aSchema.PresetName;
-                    aFolderInfo.ParentOID = 0;
+                    aFolderInfo.ParentOID = WalletFolder.ROOTFOLDER_OID;
 
                     m_aFolders.Create(aFolderInfo);
                 }
@@ -119,7 +119,7 @@ namespace Galvira.SubWallet.Model
             aFolderInfo = new WalletFolderInfo();
             aFolderInfo.Name = Txt.Get("Wallet_TextNotes");
             aFolderInfo.ObjectType = WalletObjectType.TextNotes;
-            aFolderInfo.ParentOID = 0;
+            aFolderInfo.ParentOID = WalletFolder.ROOTFOLDER_OID;
             m_aFolders.Create(aFolderInfo);
 
             FlushFolders();
@@ -128,7 +128,7 @@ namespace Galvira.SubWallet.Model
 
         public WalletFolder GetFolder(int nOID)
         {
-            if (nOID == -1)
+            if (nOID == WalletModel.INVALIDOID)
                 return null;
 
             switch (nOID)
@@ -147,7 +147,7 @@ namespace Galvira.SubWallet.Model
 
         public WalletObject GetObject(int nOID)
         {
-            if (nOID == -1)
+            if (nOID == WalletModel.INVALIDOID)
                 return null;
 
             WalletObject aObject;

@@ -27,8 +27,8 @@ namespace Galvira.SubWallet.Model
 		//======
 		public WalletFolderInfo()
 		{
-			OID = -1;
-			ParentOID = -1;
+			OID = WalletModel.INVALIDOID;
+			ParentOID = WalletObject.NOPARENT_OID;
 		}
 
 		//===========

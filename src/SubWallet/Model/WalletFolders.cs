@@ -67,7 +67,7 @@ namespace Galvira.SubWallet.Model
 
 			foreach (WalletFolder aFolder in m_vaFolders)
 			{
-				if (aFolder.ParentOID == nParentOID && aFolder.OID != 0)
+				if (aFolder.ParentOID == nParentOID && aFolder.OID != WalletModel.ROOTFOLDEROID)
 				{
 					vaFolderList.Add(aFolder);
 				}

@@ -102,7 +102,7 @@ namespace Galvira.SubWallet.Model
 		internal int FindLeastRecentlyUsed()
 		{
 			int nLowestVisitStamp = Int32.MaxValue;
-			int nLowestOID = -1;
+			int nLowestOID = WalletModel.INVALIDOID;
 
 			foreach (WalletLinkObject aObject in Objects)
 			{
