@@ -8,9 +8,9 @@ namespace Galvira.SubWallet.Model
     {
         // Fields
 
-        private string g_sLabel;
-        private string g_sValue;
-        private WalletFieldType g_nType;
+        private string m_sLabel;
+        private string m_sValue;
+        private WalletFieldType m_nType;
 
         // Interface
 
@@ -19,32 +19,32 @@ namespace Galvira.SubWallet.Model
         }
         public WalletPreviewItem(string sLabel, string sValue)
         {
-            g_sLabel = sLabel;
-            g_sValue = sValue;
+            m_sLabel = sLabel;
+            m_sValue = sValue;
         }
         public WalletPreviewItem(string sLabel, string sValue, WalletFieldType nType)
         {
-            g_sLabel = sLabel;
-            g_sValue = sValue;
-            g_nType = nType;
+            m_sLabel = sLabel;
+            m_sValue = sValue;
+            m_nType = nType;
         }
 
         public string Label
         {
             get
             {
-                if (g_sLabel == null)
+                if (m_sLabel == null)
                 {
                     return string.Empty;
                 }
                 else
                 {
-                    return g_sLabel;
+                    return m_sLabel;
                 }
             }
             set
             {
-                g_sLabel = value;
+                m_sLabel = value;
             }
         }
 
@@ -52,18 +52,18 @@ namespace Galvira.SubWallet.Model
         {
             get
             {
-                if (g_sValue == null)
+                if (m_sValue == null)
                 {
                     return string.Empty;
                 }
                 else
                 {
-                    return g_sValue;
+                    return m_sValue;
                 }
             }
             set
             {
-                g_sValue = value;
+                m_sValue = value;
             }
         }
 
@@ -71,11 +71,11 @@ namespace Galvira.SubWallet.Model
         {
             get
             {
-                return g_nType;
+                return m_nType;
             }
             set
             {
-                g_nType = value;
+                m_nType = value;
             }
         }
 
@@ -85,7 +85,7 @@ namespace Galvira.SubWallet.Model
             sbRow.Append("<tr><th>");
             sbRow.Append(WebUtility.HtmlEncode(Label));
             sbRow.Append("</th>");
-            if (g_nType == WalletFieldType.Password)
+            if (m_nType == WalletFieldType.Password)
             {
                 sbRow.Append("<td class=\"password\">");
             }
