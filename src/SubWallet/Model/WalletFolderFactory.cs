@@ -13,29 +13,29 @@ namespace Galvira.SubWallet.Model
 		//============
 		internal static WalletFolder CreateFolder(Wallet aWallet, WalletFolderInfo aFolderInfo)
 		{
-			WalletFolder sWalletFolder = null;
+			WalletFolder aFolder = null;
 			
 			switch (aFolderInfo.ObjectType)
 			{
 			case WalletObjectType.Folder:
-				sWalletFolder = new WalletFolder(aWallet, aFolderInfo);
+				aFolder = new WalletFolder(aWallet, aFolderInfo);
 				break;
 			case WalletObjectType.Table:
-				sWalletFolder = new WalletRecordFolder(aWallet, aFolderInfo);
+				aFolder = new WalletRecordFolder(aWallet, aFolderInfo);
 				break;
 			case WalletObjectType.TextNotes:
-				sWalletFolder = new WalletNotesFolder(aWallet, aFolderInfo);
+				aFolder = new WalletNotesFolder(aWallet, aFolderInfo);
 				break;
 			case WalletObjectType.Links:
-				sWalletFolder = new WalletLinkFolder(aWallet, aFolderInfo);
+				aFolder = new WalletLinkFolder(aWallet, aFolderInfo);
 				break;
 			case WalletObjectType.TanLists:
 			case WalletObjectType.Pictures:
 			case WalletObjectType.Files:
-				return sWalletFolder;
+				return aFolder;
 			}
 			
-			return sWalletFolder;
+			return aFolder;
 		}
 
 		//============
@@ -43,30 +43,30 @@ namespace Galvira.SubWallet.Model
 		//============
 		internal static WalletFolder CreateFolder(Wallet aWallet, CsvRecord aFolderRecord)
 		{
-			WalletFolder sWalletFolder = null;
+			WalletFolder aFolder = null;
 			
-			WalletObjectType sType = (WalletObjectType)Txt.TryParseInt32(aFolderRecord[4], 0);
-			switch (sType)
+			WalletObjectType nObjectType = (WalletObjectType)Txt.TryParseInt32(aFolderRecord[4], 0);
+			switch (nObjectType)
 			{
 				case WalletObjectType.Folder:
 				case (WalletObjectType)1:
-					sWalletFolder = new WalletFolder(aWallet, aFolderRecord);
+					aFolder = new WalletFolder(aWallet, aFolderRecord);
 					break;
 				case WalletObjectType.Table:
-					sWalletFolder = new WalletRecordFolder(aWallet, aFolderRecord);
+					aFolder = new WalletRecordFolder(aWallet, aFolderRecord);
 					break;
 				case WalletObjectType.TextNotes:
-					sWalletFolder = new WalletNotesFolder(aWallet, aFolderRecord);
+					aFolder = new WalletNotesFolder(aWallet, aFolderRecord);
 					break;
 				case WalletObjectType.Links:
-					sWalletFolder = new WalletLinkFolder(aWallet, aFolderRecord);
+					aFolder = new WalletLinkFolder(aWallet, aFolderRecord);
 					break;
 				case WalletObjectType.Pictures:
 				case WalletObjectType.Files:
-                    return sWalletFolder;
+                    return aFolder;
 			}
 			
-			return sWalletFolder;
+			return aFolder;
 		}
 	}
 }

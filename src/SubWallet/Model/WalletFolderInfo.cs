@@ -49,63 +49,63 @@ namespace Galvira.SubWallet.Model
 		//=====================
 		public static WalletFolderInfo[] GetAllFolderInfos(Wallet aWallet)
 		{
-			ArrayList sArray = new ArrayList();
+			ArrayList vaInfos = new ArrayList();
 
-			WalletFolderInfo sInfo = null;
+			WalletFolderInfo aInfo = null;
 			// normal folder
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_Folder");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.Folder;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_Folder");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.Folder;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 			
 			// text notes
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_TextNotes");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.TextNotes;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_TextNotes");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.TextNotes;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 			
 			// TAN list
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_TanLists");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.TanLists;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_TanLists");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.TanLists;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 
 			// URL list
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_Favorites");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.Links;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_Favorites");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.Links;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 			
 			// pictures
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_Pictures");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.Pictures;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_Pictures");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.Pictures;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 
-			sInfo = new WalletFolderInfo();
-			sInfo.Name = Txt.Get("WalletFolderInfo_Files");
-			sInfo.IconName = null;
-			sInfo.ObjectType = WalletObjectType.Files;
-			sInfo.SchemaGUID = null;
-			sArray.Add(sInfo);
+			aInfo = new WalletFolderInfo();
+			aInfo.Name = Txt.Get("WalletFolderInfo_Files");
+			aInfo.IconName = null;
+			aInfo.ObjectType = WalletObjectType.Files;
+			aInfo.SchemaGUID = null;
+			vaInfos.Add(aInfo);
 			
 			// schemas
-			foreach (WalletSchema sSchema in aWallet.GetAllSchemas())
+			foreach (WalletSchema aSchema in aWallet.GetAllSchemas())
 			{
-				sArray.Add(sSchema.GetFolderInfo());
+				vaInfos.Add(aSchema.GetFolderInfo());
 			}
 			
-			return (WalletFolderInfo[])sArray.ToArray(typeof(WalletFolderInfo));
+			return (WalletFolderInfo[])vaInfos.ToArray(typeof(WalletFolderInfo));
 		}
 	}
 }
