@@ -25,7 +25,7 @@ namespace Galvira.BotWallet
         }
 
         /// <summary>
-        //  Gets the current Wallet.
+        /// Gets the current Wallet.
         /// </summary>
         public Wallet CurrentWallet
         {
