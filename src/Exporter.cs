@@ -25,11 +25,11 @@ namespace Galvira
 		private static bool LOGINFO = false;
 
 		private WalletRecordFolder m_currentfolder = null;
-		private int m_currentparentfolderOID = -1;
+		private int m_currentparentfolderOID = WalletObject.NOPARENT_OID;
 
 		public void EnumItems()
 		{
-			foreach (WalletFolder folder in SPMExporter.Main.MainState.CurrentWallet.GetFolder(0).GetAllSubFolders(true))
+			foreach (WalletFolder folder in SPMExporter.Main.MainState.CurrentWallet.GetFolder(WalletFolder.ROOTFOLDER_OID).GetAllSubFolders(true))
 			{
 				if (folder.Name == "Testfolder")
 					folder.OID.ToString();
@@ -51,7 +51,7 @@ namespace Galvira
 
 		public int FindFolder(String strName, bool bFromRoot)
 		{
-			foreach (WalletFolder folder in SPMExporter.Main.MainState.CurrentWallet.GetFolder(bFromRoot ? 0 : m_currentfolder.ParentOID).GetAllSubFolders(true))
+			foreach (WalletFolder folder in SPMExporter.Main.MainState.CurrentWallet.GetFolder(bFromRoot ? WalletFolder.ROOTFOLDER_OID : m_currentfolder.ParentOID).GetAllSubFolders(true))
 			{
 				if (folder.Name == strName)
 				{
@@ -105,10 +105,10 @@ namespace Galvira
 			else
 				info.SchemaGUID = WalletModel.GenerateGUID();
 			info.ObjectType = WalletObjectType.Table;
-			info.ParentOID = 0;
+			info.ParentOID = WalletFolder.ROOTFOLDER_OID;
 			info.OID = WalletModel.GenerateOID();
 			m_currentfolder = (WalletRecordFolder)(object)SPMExporter.Main.MainState.AddFolder(info);
-			m_currentparentfolderOID = 0;
+			m_currentparentfolderOID = WalletFolder.ROOTFOLDER_OID;
 		}
 
 		public void CreateSubFolder(int type, IntPtr name, int nFirst)
