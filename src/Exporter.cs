@@ -107,7 +107,7 @@ namespace Galvira
 			info.ObjectType = WalletObjectType.Table;
 			info.ParentOID = WalletFolder.ROOTFOLDER_OID;
 			info.OID = WalletModel.GenerateOID();
-			m_currentfolder = (WalletRecordFolder)(object)SPMExporter.Main.MainState.AddFolder(info);
+			m_currentfolder = (WalletRecordFolder)SPMExporter.Main.MainState.AddFolder(info);
 			m_currentparentfolderOID = WalletFolder.ROOTFOLDER_OID;
 		}
 
@@ -161,7 +161,7 @@ namespace Galvira
 			else
 				info.ParentOID = m_currentparentfolderOID;
 			info.OID = WalletModel.GenerateOID();
-			m_currentfolder = (WalletRecordFolder)(object)SPMExporter.Main.MainState.AddFolder(info);
+			m_currentfolder = (WalletRecordFolder)SPMExporter.Main.MainState.AddFolder(info);
 		}
 
 		public int AddPasswordRecord(IntPtr name, IntPtr user, IntPtr password, IntPtr note, IntPtr domain, IntPtr usernameId, IntPtr passwordId, int autofill, int autofillEnabled, IntPtr tags, IntPtr keyword)
