@@ -281,7 +281,7 @@ namespace SPMExporter
         /// </summary>
         public int GetServiceId()
         {
-            int serviceId = -1;
+            int serviceId = ServiceId.None;
             if (Cloud != null ){
                 if (Cloud.Name == "Dropbox")
                     serviceId = ServiceId.Dropbox;
