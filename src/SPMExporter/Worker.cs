@@ -13,9 +13,9 @@ namespace SPMExporter
     public class Worker
     {
         Galvira.WalletManager m_aWalletManager;
-        Galvira.WalletInfo m_wi;
-        int m_sid;
-        SPMExporterImpl m_exp;
+        Galvira.WalletInfo m_aWalletInfo;
+        int m_iServiceId;
+        SPMExporterImpl m_aExporterImpl;
         /// <summary>
         /// Set only by RequestStop; ends whichever wait loop is running and is exposed as
         /// Cancelled.
@@ -81,13 +81,13 @@ namespace SPMExporter
             m_eFindAllFilesArgs = e;
         }
 
-        internal void SetWalletInfo(Galvira.WalletInfo wi){
-            m_wi = wi;
+        internal void SetWalletInfo(Galvira.WalletInfo aWalletInfo){
+            m_aWalletInfo = aWalletInfo;
         }
 
-        internal void PrepareSetService(int id, SPMExporterImpl exp){
-            m_sid = id;
-            m_exp = exp;
+        internal void PrepareSetService(int iServiceId, SPMExporterImpl aExporterImpl){
+            m_iServiceId = iServiceId;
+            m_aExporterImpl = aExporterImpl;
         }
 
         /// <summary>
@@ -97,12 +97,12 @@ namespace SPMExporter
         /// </summary>
         public void SetService()
         {
-            m_exp.AuthActionCompleted = false;
-            m_exp._SetService(m_sid);
+            m_aExporterImpl.AuthActionCompleted = false;
+            m_aExporterImpl._SetService(m_iServiceId);
             do
             {
                 Thread.Sleep(100);
-            } while (!m_exp.AuthActionCompleted && !_shouldStop);
+            } while (!m_aExporterImpl.AuthActionCompleted && !_shouldStop);
             Console.WriteLine("worker thread: DoAuth terminating.");
         }
 
@@ -113,7 +113,7 @@ namespace SPMExporter
         public void PushWallet()
         {
             m_bIsPushFileCompleted = false;
-            if (!m_aWalletManager.CloudStartPushFile(m_wi))
+            if (!m_aWalletManager.CloudStartPushFile(m_aWalletInfo))
             {
                 m_bIsPushFileCompleted = true;
                 return;
@@ -131,7 +131,7 @@ namespace SPMExporter
         public void PullWallet()
         {
             m_bIsPullFileCompleted = false;
-            if (!m_aWalletManager.CloudStartPullFile(m_wi))
+            if (!m_aWalletManager.CloudStartPullFile(m_aWalletInfo))
             {
                 m_bIsPullFileCompleted = true;
                 return;

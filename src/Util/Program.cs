@@ -575,7 +575,7 @@ namespace SPMExporter
 			// This method will be called when the thread is started.
 			public void DoWork()
 			{
-				m_aWalletManager.CloudStartPushFile(m_wi);
+				m_aWalletManager.CloudStartPushFile(m_aWalletInfo);
 				Console.WriteLine("worker thread: terminating.");
 			}
 			public void RequestStop()
@@ -586,15 +586,15 @@ namespace SPMExporter
 			// data member will be accessed by multiple threads.
 			private volatile bool _shouldStop;
 			private WalletManager m_aWalletManager = null;
-			private WalletInfo m_wi = null;
+			private WalletInfo m_aWalletInfo = null;
 			internal void SetWalletManager(Galvira.WalletManager aWalletManager)
 			{
 				m_aWalletManager = aWalletManager;
 			}
 			
-			internal void SetWalletInfo(Galvira.WalletInfo wi)
+			internal void SetWalletInfo(Galvira.WalletInfo aWalletInfo)
 			{
-				m_wi = wi;
+				m_aWalletInfo = aWalletInfo;
 			}
 		}
 
