@@ -389,14 +389,14 @@ namespace SPMExporter
 
             SubFileResult result;
 
-            g_aSubFile = new SubFile();
-            g_aSubFile.Select(stringWalletName);
-            result = g_aSubFile.Open(stringPassword);
+            m_aSubFile = new SubFile();
+            m_aSubFile.Select(stringWalletName);
+            result = m_aSubFile.Open(stringPassword);
 
             if (result == SubFileResult.Ok)
             {
-                Console.WriteLine("SubFile {0} opened.", g_aSubFile.Filename);
-                Main.OpenModel(g_aSubFile);
+                Console.WriteLine("SubFile {0} opened.", m_aSubFile.Filename);
+                Main.OpenModel(m_aSubFile);
             }
             else
             {
@@ -404,7 +404,7 @@ namespace SPMExporter
             }
 
         }
-        internal SubFile g_aSubFile;
+        internal SubFile m_aSubFile;
 
         /// <summary>
         /// Disposes the state machine before closing the file, so nothing uses the wallet while it
@@ -412,8 +412,8 @@ namespace SPMExporter
         /// </summary>
         public void CloseWallet()
         {
-            Main.CloseModel(g_aSubFile);
-            SubFileCloseResult result = g_aSubFile.Close();
+            Main.CloseModel(m_aSubFile);
+            SubFileCloseResult result = m_aSubFile.Close();
             if (result == SubFileCloseResult.Unchanged)
             {
                 Console.WriteLine("File unchanged!");

@@ -500,13 +500,13 @@ namespace SPMExporter
 			string strPassword = Marshal.PtrToStringUni(password);
 		    Console.WriteLine("Trying to open wallet {0}.", strWallet);
 			SubFileResult result;
-			this.g_aSubFile = new SubFile();
-			this.g_aSubFile.Select(strWallet);
-			result = g_aSubFile.Open(strPassword);
+			this.m_aSubFile = new SubFile();
+			this.m_aSubFile.Select(strWallet);
+			result = m_aSubFile.Open(strPassword);
 			if (result == SubFileResult.Success)
 			{
-			    Console.WriteLine("SubFile {0} opened.", this.g_aSubFile.Filename);
-				SPMExporter.Main.OpenModel(g_aSubFile);
+			    Console.WriteLine("SubFile {0} opened.", this.m_aSubFile.Filename);
+				SPMExporter.Main.OpenModel(m_aSubFile);
 			}
 			else
 			{
@@ -516,8 +516,8 @@ namespace SPMExporter
 
 		public void CloseWallet()
 		{
-			SPMExporter.Main.CloseModel(g_aSubFile);
-			SubFileCloseResult asyncresult = this.g_aSubFile.Close();
+			SPMExporter.Main.CloseModel(m_aSubFile);
+			SubFileCloseResult asyncresult = this.m_aSubFile.Close();
 			if (asyncresult == SubFileCloseResult.Unchanged)
 			{
 			    Console.WriteLine("File unchanged!");
@@ -733,6 +733,6 @@ namespace SPMExporter
 			m_currentfolder = (WalletRecordFolder)SPMExporter.Main.MainState.AddFolder(newfolder);
 		}
 		
-		internal SubFile g_aSubFile = null;
+		internal SubFile m_aSubFile = null;
 	}
 }
