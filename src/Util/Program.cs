@@ -250,12 +250,11 @@ namespace SPMExporter
 				// singleton objects. Possibly need to pass in commandline
 				// args in some cases.
 				App.CreateAppSingleton(args);
-				App b = App.Singleton;
 			}
-			catch (Exception exception3)
+			catch (Exception exception)
 			{
-                MessageBox.Show(exception3.Message, "Could not create singleton");
-				Console.WriteLine("Manifest Exception {0}", exception3.Message);
+                MessageBox.Show(exception.Message, "Could not create singleton");
+				Console.WriteLine("Manifest Exception {0}", exception.Message);
 			}
 		}
 		
@@ -406,7 +405,6 @@ namespace SPMExporter
 			try
 			{
 				AppManifest a = App.CreateAppSingleton(args);
-                App b = App.Singleton;
 			}
 			catch (Exception exception)
 			{
