@@ -262,22 +262,22 @@ namespace SPMExporter
 		public void AuthorizationInit()
 		{
 		    Console.WriteLine("In AuthorizationInit()");
-			Galvira.AppBase.AppManifest a = Galvira.AppBase.App.Singleton.Manifest;
+			Galvira.AppBase.AppManifest aManifest = Galvira.AppBase.App.Singleton.Manifest;
 			string param = "WalletManager_Dropbox";
-			if (a.AppParameters.ContainsKey(param))
+			if (aManifest.AppParameters.ContainsKey(param))
 			{
-				string s1 = a.AppParameters[param];
+				string sClientIdAndSecret = aManifest.AppParameters[param];
 				CrySimpleCrypt crypt = new CrySimpleCrypt();
 				crypt.SetPassword(param);
-				s1 = crypt.Decrypt(s1);
+				sClientIdAndSecret = crypt.Decrypt(sClientIdAndSecret);
 				
-				char[] sep1 = { '&' };
-				string[] s2 = s1.Split(sep1);
-				if (s2!=null)
-				if (s2.Length == 2)
+				char[] vcSeparator = { '&' };
+				string[] vsClientIdAndSecret = sClientIdAndSecret.Split(vcSeparator);
+				if (vsClientIdAndSecret!=null)
+				if (vsClientIdAndSecret.Length == 2)
 				{
-					string clientid = s2[0];
-					string clientsecret = s2[1];
+					string clientid = vsClientIdAndSecret[0];
+					string clientsecret = vsClientIdAndSecret[1];
 					m_aDropBox = new Dropbox(clientid, clientsecret);
 				}
 			}
@@ -342,31 +342,31 @@ namespace SPMExporter
 			// obtain client id which is Dropbox app key (id)
 			string clientid = "";
 			string clientsecret = "";
-			Galvira.AppBase.AppManifest a = Galvira.AppBase.App.Singleton.Manifest;
+			Galvira.AppBase.AppManifest aManifest = Galvira.AppBase.App.Singleton.Manifest;
 			string param = "WalletManager_Dropbox";
-			if (a.AppParameters.ContainsKey(param))
+			if (aManifest.AppParameters.ContainsKey(param))
 			{
-				string s1 = a.AppParameters[param];
+				string sClientIdAndSecret = aManifest.AppParameters[param];
 				CrySimpleCrypt crypt = new CrySimpleCrypt();
 				crypt.SetPassword(param);
-				s1 = crypt.Decrypt(s1);
+				sClientIdAndSecret = crypt.Decrypt(sClientIdAndSecret);
 
-				char[] sep1 = { '&' };
-				string[] s2 = s1.Split(sep1);
-				if (s2 != null)
-					if (s2.Length == 2)
+				char[] vcSeparator = { '&' };
+				string[] vsClientIdAndSecret = sClientIdAndSecret.Split(vcSeparator);
+				if (vsClientIdAndSecret != null)
+					if (vsClientIdAndSecret.Length == 2)
 					{
-						clientid = s2[0];
-						clientsecret = s2[1];
+						clientid = vsClientIdAndSecret[0];
+						clientsecret = vsClientIdAndSecret[1];
 					}
 			}
 
-			string id2 = "Dropbox_TokenSecret_" + clientid;
-			CrySimpleCrypt crypt2 = new CrySimpleCrypt();
-			crypt2.SetPassword(clientsecret);
-			string s1b = oauthtoken + "&" + oauthtokensecret;
-			s1b = crypt2.Encrypt(s1b);
-			App.Singleton.Settings.SetValue(id2, s1b);
+			string sTokenSecretSetting = "Dropbox_TokenSecret_" + clientid;
+			CrySimpleCrypt aTokenCrypt = new CrySimpleCrypt();
+			aTokenCrypt.SetPassword(clientsecret);
+			string sTokenSecretValue = oauthtoken + "&" + oauthtokensecret;
+			sTokenSecretValue = aTokenCrypt.Encrypt(sTokenSecretValue);
+			App.Singleton.Settings.SetValue(sTokenSecretSetting, sTokenSecretValue);
 
 			Console.WriteLine("Authorization completed.");
 			string s = Galvira.Util.Txt.Get("Dropbox_OAuth_Success");
@@ -452,11 +452,11 @@ namespace SPMExporter
 		    Console.WriteLine("In IsAuthorized()");
 		    
 		    string clientid = "YOUR_DROPBOX_APP_KEY";
-		    string id = "Dropbox_TokenSecret_" + clientid;
-		    string ts = App.Singleton.Settings.GetValue(id);
-		    if (ts != null)
+		    string sTokenSecretSetting = "Dropbox_TokenSecret_" + clientid;
+		    string sTokenSecretEncrypted = App.Singleton.Settings.GetValue(sTokenSecretSetting);
+		    if (sTokenSecretEncrypted != null)
 		    {
-		        if (ts.Length > 0)
+		        if (sTokenSecretEncrypted.Length > 0)
 		        {
     		        return 1;
 		        }
