@@ -515,12 +515,12 @@ namespace SPMExporter
 		public void CloseWallet()
 		{
 			SPMExporter.Main.CloseModel(m_aSubFile);
-			SubFileCloseResult asyncresult = this.m_aSubFile.Close();
-			if (asyncresult == SubFileCloseResult.Unchanged)
+			SubFileCloseResult result = this.m_aSubFile.Close();
+			if (result == SubFileCloseResult.Unchanged)
 			{
 			    Console.WriteLine("File unchanged!");
 			}
-			else if (asyncresult == SubFileCloseResult.Changed)
+			else if (result == SubFileCloseResult.Changed)
 			{
 			    Console.WriteLine("File updated!");
 			}
