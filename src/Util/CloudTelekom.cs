@@ -641,9 +641,9 @@ namespace Galvira.Util
             }
             catch (System.Net.WebException wex)
             {
-                if ((wex as WebException).Response != null)
+                if (wex.Response != null)
                 {
-                    Stream strm = (wex as WebException).Response.GetResponseStream();
+                    Stream strm = wex.Response.GetResponseStream();
                     if (strm != null)
                     {
                         using (StreamReader streamReader = new StreamReader(strm))
