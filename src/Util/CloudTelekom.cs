@@ -234,7 +234,6 @@ namespace Galvira.Util
                     m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
                 }
                 string tempExpiresIn = responseDict["expires_in"].ValueAsString;
-                long expiresIn = (long)responseDict["expires_in"].ValueAsNumber;
 
                 // expires
                 int expires = Convert.ToInt32(tempExpiresIn);
@@ -581,8 +580,7 @@ namespace Galvira.Util
 
         void _PushFile_PushFile()
         {
-            string sId = "";
-            _PushFile_PushFile(sId);
+            _PushFile_PushFile("");
         }
 
         void _PushFile_PushFile(string sId)
@@ -601,7 +599,6 @@ namespace Galvira.Util
 
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "multipart/form-data; boundary=\"" + _boundary + "\"";
 
-            string boundary = _boundary;
             byte[] fileData = File.ReadAllBytes(m_sFileToPush);
             FileInfo fi = new FileInfo(m_sFileToPush);
             string CRLF = "\r\n";
@@ -612,7 +609,7 @@ namespace Galvira.Util
             sb.Append("Content-Disposition: form-data;name=\"control\"" + CRLF);
             sb.Append(CRLF);
             sb.Append("{" + CRLF);
-            sb.Append("\"transactionId\" : \"" + boundary + "\"," + CRLF);
+            sb.Append("\"transactionId\" : \"" + _boundary + "\"," + CRLF);
             sb.Append("\"filesize\" : " + fi.Length + "," + CRLF);
             if (sId != "")
             {
@@ -759,7 +756,6 @@ namespace Galvira.Util
                         JsonParser parser = new JsonParser(e.Result);
                         JsonValue jsonValue = parser.Parse();
 
-                        JsonValue[] keys = jsonValue.ValueAsArray;
                         Dictionary<string, JsonValue> values = jsonValue.Value as Dictionary<string, JsonValue>;
 
                         // we just created it
@@ -789,7 +785,6 @@ namespace Galvira.Util
 
                         if (responseDict.ContainsKey("error"))
                         {
-                            string error = responseDict["error"].ValueAsString;
                             // error
                             this._Auth_Finish(e, false);
                         }
@@ -798,7 +793,6 @@ namespace Galvira.Util
                             m_sAccessToken = responseDict["access_token"].ValueAsString;
                             m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
                             string tempExpiresIn = responseDict["expires_in"].ValueAsString;
-                            long expiresIn = (long)responseDict["expires_in"].ValueAsNumber;
 
                             // expires
                             int expires = Convert.ToInt32(tempExpiresIn);
