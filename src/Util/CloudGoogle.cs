@@ -240,7 +240,7 @@ namespace Galvira.Util
 			
             // Second part: the raw file bytes, typed as octet-stream.
             sb.Append("--" + _boundary + crlf);
-            sb.AppendFormat("Content-Type: application/octet-stream" + crlf);
+            sb.Append("Content-Type: application/octet-stream" + crlf);
             sb.Append(crlf);  
 
 			// BinaryWriter.Write(byte[]) writes the bytes with no length prefix, so the stream

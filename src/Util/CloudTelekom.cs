@@ -594,7 +594,7 @@ namespace Galvira.Util
 
             string uploadUri = m_aLinks["res.upload"].ValueAsString;
 
-            uploadUri += "/folder/" + "0";
+            uploadUri += "/folder/0";
             uploadUri += "?autoconflict=false";
 
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "multipart/form-data; boundary=\"" + _boundary + "\"";
@@ -622,7 +622,7 @@ namespace Galvira.Util
 
             sb.Append("--" + _boundary + CRLF);
             sb.Append("Content-Disposition: form-data;name=\"file\";filename=\"" + APP_FOLDER + "/" + sFileName + "\"" + CRLF);
-            sb.AppendFormat("Content-Type: application/octet-stream" + CRLF, "");
+            sb.Append("Content-Type: application/octet-stream" + CRLF);
             sb.Append(CRLF);
 
             MemoryStream body = new MemoryStream();
