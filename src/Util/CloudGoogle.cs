@@ -381,16 +381,16 @@ namespace Galvira.Util
             AsyncCompletedEventArgs err = null;
             // The tag given to the request comes back as UserState and decides which branch
             // handles the response.
-            string userSate = e.UserState.ToString();
+            string userState = e.UserState.ToString();
 
             try
             {
-                switch (userSate)
+                switch (userState)
                 {
                     // Folder creation is not done for this service; the tag is turned into an
                     // error and sent through OnCancelledComplete.
                     case "CREATE_APP_FOLDER":
-                        throw new System.Exception("User State " + userSate + " not supported for Google");
+                        throw new System.Exception("User State " + userState + " not supported for Google");
                 }
             }
             catch (Exception ex)
@@ -410,11 +410,11 @@ namespace Galvira.Util
         protected override void OnDownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
             AsyncCompletedEventArgs err = null;
-            string userSate = e.UserState.ToString();
+            string userState = e.UserState.ToString();
 
             try
             {
-                switch (userSate)
+                switch (userState)
                 {
                     case "FIND_ALL_FILES":
                         {
