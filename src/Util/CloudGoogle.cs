@@ -428,7 +428,7 @@ namespace Galvira.Util
                             // no fileExtension key are skipped.
                             foreach (var item in dict["items"].ValueAsArray)
                             {
-                                var itemObj = (item as JsonValue).Value as Dictionary<string, JsonValue>;
+                                var itemObj = item.Value as Dictionary<string, JsonValue>;
 
                                 if (itemObj.ContainsKey("fileExtension") && itemObj["fileExtension"].ValueAsString == "wlt")
                                 {
@@ -458,7 +458,7 @@ namespace Galvira.Util
                             
                             foreach (var item in items)
                             {
-                                var itemObj = (item as JsonValue).Value as Dictionary<string, JsonValue>;
+                                var itemObj = item.Value as Dictionary<string, JsonValue>;
 
                                 if (itemObj.ContainsKey("fileExtension") && itemObj["fileExtension"].ValueAsString == "wlt")
                                 {

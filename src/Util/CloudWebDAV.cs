@@ -381,7 +381,7 @@ namespace Galvira.Util
 			{
 				using (Stream streamOutput = m_aHttpRequest.EndGetRequestStream(aResult))
 				{
-					byte[] aBuffer = File.ReadAllBytes((string)aResult.AsyncState);
+					byte[] aBuffer = File.ReadAllBytes(sLocalFilePath);
 					streamOutput.Write(aBuffer, 0, aBuffer.Length);
 				}
 
