@@ -175,8 +175,7 @@ namespace Galvira.Util {
     }
 
     private void _PushFile_PushFile () {
-      string sFileId = "";
-      _PushFile_PushFile(sFileId);
+      _PushFile_PushFile("");
     }
 
     private void _PushFile_PushFile (string sId) {
@@ -392,7 +391,6 @@ namespace Galvira.Util {
         if (e.UserState.ToString() == "UPLOAD_FILE") {
           try {
             var oResult = JsonValue.Parse(Encoding.UTF8.GetString(e.Result));
-            var oProps = oResult.Value;
             var oFileInfo = new FileInfo(m_sFileToPush);
 
             oArgs = new CloudPushFileAsyncCompletedEventArgs(new CloudFile() {
@@ -466,8 +464,6 @@ namespace Galvira.Util {
       // "createdDateTime": "2011-08-15T23:18:51Z",
       // "size": 2359168,
       // "lastModifiedDateTime": "2011-08-15T23:18:51Z",
-
-      var oProps = aFileObject.Value;
 
       oItem.FileName = aFileObject["name"].ValueAsString;
       oItem.FileSize = (int)aFileObject["size"].ValueAsNumber;
