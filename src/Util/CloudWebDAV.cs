@@ -329,7 +329,7 @@ namespace Galvira.Util
 					if (xmleltModified != null)
 					{
 						DateTime aModified;
-						DateTime.TryParse((xmleltModified != null ? xmleltModified.InnerText : null), out aModified);
+						DateTime.TryParse(xmleltModified.InnerText, out aModified);
 						int iFileSize = Txt.TryParseInt32((xmleltContentLength != null ? xmleltContentLength.InnerText : null), 0);
 							// assume that server delivers modified time in UTC
 
