@@ -237,8 +237,8 @@ namespace Galvira.Util {
       try {
         m_aOAuth.CheckUnauthorizedError(e);
         if (!e.Cancelled && e.Error == null && e.Result != null) {
-          JsonValue aROOT = JsonValue.Parse(e.Result);
-          JsonValue aContents = aROOT["contents"];
+          JsonValue aRoot = JsonValue.Parse(e.Result);
+          JsonValue aContents = aRoot["contents"];
           if (aContents != null) {
             JsonValue[] vFileObjects = aContents.ValueAsArray;
             if (vFileObjects != null) {
@@ -365,7 +365,7 @@ namespace Galvira.Util {
         Regex regex = new Regex(@"^\w\w\w,\s(\d\d?)\s(\w\w\w)\s(\d\d\d\d)\s(\d\d?):(\d\d):(\d\d)\s((\+|-)\d\d\d\d)$");
         Match match = regex.Match(s);
         if (match.Success) {
-          int nDate = int.Parse(match.Groups[1].Value);
+          int nDay = int.Parse(match.Groups[1].Value);
           string sMonth = match.Groups[2].Value;
           int nYear = int.Parse(match.Groups[3].Value);
           int nHour = int.Parse(match.Groups[4].Value);
@@ -373,7 +373,7 @@ namespace Galvira.Util {
           int nSecond = int.Parse(match.Groups[6].Value);
           string sZone = match.Groups[7].Value;
           int nMonth = Array.IndexOf(MONTHS, sMonth) + 1;
-          dt = new DateTime(nYear, nMonth, nDate, nHour, nMinute, nSecond, DateTimeKind.Utc);
+          dt = new DateTime(nYear, nMonth, nDay, nHour, nMinute, nSecond, DateTimeKind.Utc);
         }
       } catch (Exception) {
       }
