@@ -233,10 +233,10 @@ namespace Galvira.Util
                 {
                     m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
                 }
-                string tempExpiresIn = responseDict["expires_in"].ValueAsString;
+                string expiresIn = responseDict["expires_in"].ValueAsString;
 
                 // expires
-                int expires = Convert.ToInt32(tempExpiresIn);
+                int expires = Convert.ToInt32(expiresIn);
                 m_dtAccessTokenExpires = DateTime.Now + new TimeSpan(0, 0, expires);
 
                 // now store tokens encrypted
@@ -792,10 +792,10 @@ namespace Galvira.Util
                         {
                             m_sAccessToken = responseDict["access_token"].ValueAsString;
                             m_sRefreshToken = responseDict["refresh_token"].ValueAsString;
-                            string tempExpiresIn = responseDict["expires_in"].ValueAsString;
+                            string expiresIn = responseDict["expires_in"].ValueAsString;
 
                             // expires
-                            int expires = Convert.ToInt32(tempExpiresIn);
+                            int expires = Convert.ToInt32(expiresIn);
                             m_dtAccessTokenExpires = DateTime.Now + new TimeSpan(0, 0, expires);
 
                             this._Auth_Finish(e, true);
