@@ -419,7 +419,7 @@ namespace Galvira.Util
                     case "FIND_ALL_FILES":
                         {
                             List<CloudFile> fileList = new List<CloudFile>();
-                    		CloudFindAllFilesAsyncCompletedEventArgs e2 = null;
+                    		CloudFindAllFilesAsyncCompletedEventArgs findAllFilesArgs = null;
 
                             var resultJSON = new JsonParser(e.Result);
 
@@ -436,12 +436,12 @@ namespace Galvira.Util
                                     fileList.Add(cFile);
                                 }
                             }
-                            e2 = new CloudFindAllFilesAsyncCompletedEventArgs(fileList.ToArray(), e);
+                            findAllFilesArgs = new CloudFindAllFilesAsyncCompletedEventArgs(fileList.ToArray(), e);
 
 				            // State is reset before the event is raised, so a handler that starts
 				            // another operation finds the instance already idle.
 				            State = CloudState.Authorized;
-                            OnFindAllFilesCompleted(e2);	
+                            OnFindAllFilesCompleted(findAllFilesArgs);	
                             break;
                         }
 
