@@ -192,13 +192,7 @@ namespace Galvira.Util {
       
       byte[] fileData = File.ReadAllBytes(m_sFileToPush);
 
-      var oBuilder = new MemoryStream();
-      var oWriter = new BinaryWriter(oBuilder);
-      oWriter.Write(fileData);
-
-      var bForm = oBuilder.ToArray();
-
-      _UploadData(new Uri(sUrl), "PUT", bForm, "UPLOAD_FILE");
+      _UploadData(new Uri(sUrl), "PUT", fileData, "UPLOAD_FILE");
     }
 
     #endregion
