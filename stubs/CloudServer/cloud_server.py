@@ -186,7 +186,8 @@ def relay(page, q):
 # ---- Dropbox (OAuth 1, PLAINTEXT signature) ----
 
 def dropbox_signed(q, kinds):
-    """The token entry of a signed request; its signature is consumer secret & token secret."""
+    """The token entry of a signed request, or with kinds None its consumer secret; the signature
+    is consumer secret & token secret."""
     consumer, _, secret = q.get('oauth_signature', '').partition('&')
     if q.get('oauth_signature_method') != 'PLAINTEXT' or not q.get('oauth_consumer_key'):
         fail(401, 'bad signature')
