@@ -207,11 +207,7 @@ namespace Galvira.Util
 		{
 			if (e.Error != null)
 			{
-				WebException aWebException = null;
-				
-				object objWebException = e.Error as WebException;
-				if (objWebException != null)
-					aWebException = (WebException) objWebException;
+				WebException aWebException = e.Error as WebException;
 
 				if (aWebException != null && aWebException.Status == WebExceptionStatus.ProtocolError &&
 					((HttpWebResponse) aWebException.Response).StatusCode == HttpStatusCode.Unauthorized)
