@@ -105,7 +105,7 @@ namespace Galvira.Util
         protected WebClient m_aWebClient;
 
         protected CloudState m_nState;
-        protected int m_bIgnoreUploadStringStatusCode = -1;
+        protected int m_nIgnoreUploadStringStatusCode = -1;
 
         protected System.Timers.Timer m_aAuthTimer;
         protected bool m_bUseWebView = true;
@@ -679,12 +679,12 @@ namespace Galvira.Util
                 if (e.Error != null) {
                     string sContent = ""; // Content containig error message
                     HttpStatusCode hsc = GetContentFromErrorException(ref sContent, e.Error);
-                    if (m_bIgnoreUploadStringStatusCode != (int)hsc) {
+                    if (m_nIgnoreUploadStringStatusCode != (int)hsc) {
                         Console.WriteLine("Error on UploadString: [" + hsc.ToString() + "] " + sContent + " | " + e.UserState);
                         App.Singleton.Logging.Message("Error on UploadString: [" + hsc.ToString() + "] " + sContent + " | " + e.UserState);
                     }
                     else {
-                        m_bIgnoreUploadStringStatusCode = -1;
+                        m_nIgnoreUploadStringStatusCode = -1;
                         OnUploadStringCompleted(sender, e);
                         return;
                     }
