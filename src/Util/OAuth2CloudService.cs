@@ -110,7 +110,7 @@ namespace Galvira.Util
         protected System.Timers.Timer m_aAuthTimer;
         protected bool m_bUseWebView = true;
         protected string m_sRedirectUrl;
-        protected bool m_bUserState = false;
+        protected bool m_bUseState = false;
         protected string m_sState;
         protected bool m_bUseCodeVerifier = false;
 
@@ -190,7 +190,7 @@ namespace Galvira.Util
             m_sDisplayName = sDisplayName;
             m_sClientId = sClientId;
             m_sClientSecret = sClientSecret;
-            m_bUserState = bUseState;
+            m_bUseState = bUseState;
             m_aUrls = new Dictionary<string, string>();
 
             // Create WebClient for async communication with server.
@@ -287,7 +287,7 @@ namespace Galvira.Util
             m_sState = "guid=" + App.Singleton.Manifest.AppInstallationGUID + "&lang=" + App.Singleton.Manifest.LanguageId;
 
             m_sRedirectUrl = saveUrl + "&action=save";
-            if (!m_bUserState) {
+            if (!m_bUseState) {
                 m_sRedirectUrl += "&" + m_sState;
             }
             // Poll from the extauth php script for the code
@@ -434,7 +434,7 @@ namespace Galvira.Util
                         "&scope=" + UrlQueryParam.PercentEncode(m_sRequestedScope) +
                         "&redirect_uri=" + UrlQueryParam.PercentEncode(m_sRedirectUrl);
 
-            if (m_bUserState) {
+            if (m_bUseState) {
                 sUrl += "&state=" + UrlQueryParam.PercentEncode(m_sState);
             }
 
