@@ -485,8 +485,7 @@ namespace Galvira.Util
 
         private void AuthTimer_Elapsed(object sender, ElapsedEventArgs e) {
             m_aAuthTimer.Stop();
-            System.Uri URI = new System.Uri(m_sAuthCheckUrl);
-            this._DownloadString(URI, "POLL_FOR_CODE");
+            this._DownloadString(new System.Uri(m_sAuthCheckUrl), "POLL_FOR_CODE");
             
         }
 
@@ -922,7 +921,7 @@ namespace Galvira.Util
         {
             CloudState nOldState = this.State;
             this.State = GetAuthState();
-            EventArgs aEvent = null;
+            OAuthResultEventArgs aEvent = null;
             if (nOldState == CloudState.Authorizing)
             {
                 aEvent = new OAuthResultEventArgs(Result.Error);
@@ -932,7 +931,7 @@ namespace Galvira.Util
             {
                 if (nOldState == CloudState.Authorizing)
                 {
-                    this.OnOAuthResultEvent(aEvent as OAuthResultEventArgs);
+                    this.OnOAuthResultEvent(aEvent);
                 }
             }
         }
