@@ -603,7 +603,7 @@ namespace Galvira.Util
             {
                 this.m_sCurrentAction = userToken.ToString();
                 this.m_sCurrentUrl = uri.AbsoluteUri;
-                       LogRequest(uri, method, m_sCurrentAction, data);
+                LogRequest(uri, method, m_sCurrentAction, data);
                 m_aWebClient.UploadStringAsync(uri, method, data, userToken);
             }
             catch (WebException e) {
@@ -809,7 +809,7 @@ namespace Galvira.Util
             sScope = dValues.ContainsKey("scope") ? dValues["scope"].ValueAsString : "";
             if (dValues.ContainsKey("expires_in")) {
                 int nExpires = Convert.ToInt32(dValues["expires_in"].ValueAsString);
-                dtAccessTokenExpires = DateTime. Now + new TimeSpan(0, 0, nExpires);
+                dtAccessTokenExpires = DateTime.Now + new TimeSpan(0, 0, nExpires);
             }
             else {
                 dtAccessTokenExpires = DateTime.MaxValue;
