@@ -361,7 +361,7 @@ namespace Galvira
 			}
 		}
 
-		private void _ShowProgressDialog(string nResID)
+		private void _ShowProgressDialog(string sResID)
 		{
 		}
 
