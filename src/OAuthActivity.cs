@@ -247,7 +247,7 @@ namespace Galvira
 
 		private void OAuth_Authorization(Object sender, AsyncCompletedEventArgs e)
 		{
-			_Delegate_Authorization_Data = e;
+			m_aAuthorizationArgs = e;
 			this.Invoke(new MethodInvoker(this._Delegate_Authorization));
 		}
 
@@ -256,11 +256,11 @@ namespace Galvira
 			_Authorized(e);
 		}
 
-		private System.ComponentModel.AsyncCompletedEventArgs _Delegate_Authorization_Data;
+		private AsyncCompletedEventArgs m_aAuthorizationArgs;
 
 		private void _Delegate_Authorization()
 		{
-			_Authorization(_Delegate_Authorization_Data);
+			_Authorization(m_aAuthorizationArgs);
 		}
 
 		private void _Authorization(AsyncCompletedEventArgs e)
