@@ -74,7 +74,7 @@ namespace Galvira.Util
 
         public static PasswordRating GetRating(int nStrength)
         {
-            if (nStrength < 56)
+            if (nStrength < MINSTRENGTH)
                 return PasswordRating.Weak;
 
             if (nStrength < 64)
