@@ -6,7 +6,7 @@ namespace Galvira.Util {
 	/// </summary>
 	public static class MsgBox {
 
-    public static int ShowInfo(string strInfo) {
+		public static int ShowInfo(string strInfo) {
 			MessageBox.Show(strInfo);
 			return 1;
 		}
